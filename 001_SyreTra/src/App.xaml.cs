@@ -409,6 +409,9 @@ namespace SyreTra
             {
 
             }
+
+            if (!SyreTra.Properties.Settings.Default.IsRestarting)
+                (sender as ManagementEventWatcher).Start();
         }
 
 

@@ -6,7 +6,6 @@ using PILEDControl;
 using System.Threading;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using ImageCaptureDevicesAF;
 using Evvarix.Helpers;
 using System.Windows.Media.Imaging;
 using System.Drawing;

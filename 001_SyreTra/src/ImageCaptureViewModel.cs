@@ -239,7 +239,7 @@ namespace SyreTra
             var encoder = new JpegBitmapEncoder();
             // The name holds the time to the second. FileMode.Create replaces a file that already
             // has the same name.
-            string fname = string.Format("{0:yyyyMMdd_hhmmss}.jpg", DateTime.Now);
+            string fname = string.Format("{0:yyyyMMdd_HHmmss}.jpg", DateTime.Now);
 
             _log.Debug("fname:" + fname);
 

@@ -1044,10 +1044,8 @@ namespace SyreTra
                 {
                     if (MessageBox.Show(Resources.ReallyDeleteDeviceFromGroup, Resources.Confirmation, MessageBoxButton.YesNoCancel, MessageBoxImage.Question) == MessageBoxResult.Yes)
                     {
-                        Group result = null;
-                        // TryRemove on Groups is keyed by the device address, not a group ID, so
-                        // it only succeeds when a group happens to have that number.
-                        if (_ccd.Groups.TryRemove(_currentDevice.Address, out result))
+                        _currentGroup.Devices.Remove(_currentDevice.Address);
+                        if (_currentDevice.Groups.Remove(_currentGroup.ID))
                         {
                             Task.Delay(500).ContinueWith((t) =>
                             {

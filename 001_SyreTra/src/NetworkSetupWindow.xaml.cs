@@ -9,9 +9,6 @@ using System.Management;
 using System.Windows.Threading;
 using PILEDControl;
 using Evvarix.Helpers;
-using Figure = FlowComponent.Main.Figure;
-using FlowComponent.Main.Common;
-using FlowComponent.Main;
 
 namespace SyreTra
 {

@@ -30,7 +30,7 @@ namespace SyreTra
                 else if (ds.CurrentSetting != null)
                     groups = ds.CurrentSetting.Groups;
                 else
-                    groups = ds.CurrentSetting.Groups;
+                    return null;
             }
             else
                 return null;

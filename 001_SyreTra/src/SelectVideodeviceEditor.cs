@@ -13,7 +13,11 @@ namespace SyreTra
         {
             var vm = propertyItem.ParentElement.DataContext as TaskSetupViewModel;
 
-            d = new SelectVideoDevice(vm, true, true);
+            // The task property window has the task itself as DataContext.
+            if (propertyItem.ParentElement.DataContext is ImageCaptureTaskBase task)
+                d = new SelectVideoDevice { AllowEdit = true, Task = task };
+            else
+                d = new SelectVideoDevice(vm, true, true);
 
             Binding b = new Binding("Value");
             b.Source = propertyItem;

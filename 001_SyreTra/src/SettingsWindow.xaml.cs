@@ -55,5 +55,16 @@ namespace SyreTra
                 MessageBox.Show("f.lux is active", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
 
         }
+
+        /// <summary>
+        /// Lets the user pick the sequence file; the view model keeps it only when it is a valid
+        /// sequence file.
+        /// </summary>
+        private void btnSequencefile_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Sequence files (*.xml)|*.xml", CheckFileExists = true };
+            if (dlg.ShowDialog(this) == true)
+                (DataContext as SettingsViewModel).SequenceFullPath = dlg.FileName;
+        }
     }
 }

@@ -1,7 +1,6 @@
 using GongSolutions.Wpf.DragDrop;
 using Evvarix.CIEChart;
 using Evvarix.Helpers;
-using SyreTra.Classes;
 using System;
 using System.Drawing;
 using System.Windows;

@@ -131,7 +131,7 @@ namespace SyreTra
                 });
             }
         }
-        private void CloseWindow()
+        public void CloseWindow()
         {
             _ccd.OnZCLError -= OnZCLError;
             listItems.Clear();

@@ -109,6 +109,16 @@ namespace SyreTra
 
         }
 
+        /// <summary>
+        /// Detaches the view model from the device's ZCL errors, so a closed window shows no more
+        /// error boxes; the window is already closed, so CloseWindow must not close it again.
+        /// </summary>
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            vm.CloseAction = () => { };
+            vm.CloseWindow();
+        }
+
         private void dgv_LoadingRow(object sender, DataGridRowEventArgs e)
         {
             // Rows whose item is not a DataItem keep the DataGrid's default look.

@@ -550,6 +550,8 @@ namespace Evvarix
                 InitDaytimeCycle();
                 InitCCD();
                 InitSequencePlayer();
+                InitSceneHotKeys();
+                InitSequenceHotKeys();
                 InitUDPClient();
                 InitTasks();
                 _deviceScenes = new DeviceSceneCollection();
@@ -651,7 +653,7 @@ namespace Evvarix
                 {
                     string port = s.Read<string>(lastdev, "Comport", "");
                     ipAdr = s.Read<string>(lastdev, "IPAddress", "");
-                    this._ccd = ColorControlDevicesCollection.getColorControlDevice(dt, "", ipAdr);
+                    this._ccd = ColorControlDevicesCollection.getColorControlDevice(dt, port, ipAdr);
                 }
             }
 
@@ -917,7 +919,7 @@ namespace Evvarix
                         else
                             grps.Add(id + CCT_STEP);
                     }
-                    this.SendValue(new float[] { NewCCT }, groupids, PILEDMode.TemperatureQuick, 11, true);
+                    this.SendValue(new float[] { NewCCT }, grps, PILEDMode.TemperatureQuick, 11, true);
                 }
                 else
                 {
@@ -1267,6 +1269,13 @@ namespace Evvarix
             {
                 StopAllSequences();
             }
+            // The scene and sequence keys are registered by position in the player's lists.
+            int idx = _keyScenes?.FindIndex(hk => hk.Id == hotKey.Id) ?? -1;
+            if (idx >= 0)
+                this.CallScene(this._player.Scenes.ElementAt(idx).ID);
+            idx = _keySequences?.FindIndex(hk => hk.Id == hotKey.Id) ?? -1;
+            if (idx >= 0)
+                this.StartSequence(this._player.Sequences.ElementAt(idx).ID);
         }
 
 
@@ -1420,6 +1429,8 @@ namespace Evvarix
                 Application.Current.Dispatcher.Invoke(new Action(() => this.OnSequencesReloadedHandler(o)));
                 return;
             }
+            InitSceneHotKeys();
+            InitSequenceHotKeys();
             RaisePropertyChanged("Sequences");
         }
 
@@ -1571,6 +1582,13 @@ namespace Evvarix
         /// <param name="LogString"></param>
         void AddLogEntry(string LogString)
         {
+            // The player and the capture tasks call from their own threads; the window is used on
+            // the UI thread.
+            if (!Application.Current.CheckAccess())
+            {
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => this.AddLogEntry(LogString)));
+                return;
+            }
             // Entries are shown only while the log window exists and is visible; entries arriving
             // while it is hidden are dropped.
             if (this._sequenceLogWindow != null && this._sequenceLogWindow.Visibility == Visibility.Visible)
@@ -1632,6 +1650,8 @@ namespace Evvarix
                 {
                     this._sequenceLogWindow = new SequenceLogWindow();
                     this._sequenceLogWindow.DataContext = this;
+                    // A closed window cannot be shown again; the next call creates a new one.
+                    this._sequenceLogWindow.Closed += (o, e) => this._sequenceLogWindow = null;
                 }
                 this._sequenceLogWindow.Show();
                 // WPF makes the first window created the MainWindow; clearing it keeps the log

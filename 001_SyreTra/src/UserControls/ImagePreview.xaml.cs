@@ -1,4 +1,3 @@
-using LTColorControl;
 using MvvmFoundation.Wpf;
 using System;
 using System.Collections.Generic;

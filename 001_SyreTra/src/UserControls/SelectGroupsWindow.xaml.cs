@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using PILEDControl;
-using SyreTra.FlowClasses;
 using Newtonsoft.Json;
 using System.Web.Script.Serialization;
 using Evvarix.Helpers;

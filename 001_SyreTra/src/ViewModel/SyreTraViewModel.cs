@@ -13,6 +13,7 @@ using SyreTra.UserControls;
 using SyreTra.ViewModel;
 using Evvarix.Helpers;
 using SyreTra.Properties;
+using Settings = Evvarix.Helpers.Settings;
 using System.Windows.Controls;
 
 namespace SyreTra.ViewModel
@@ -591,7 +592,7 @@ namespace SyreTra.ViewModel
             }
             else if (args.PropertyName == "isNewVersionAvailable")
             {
-                AddNewVersionItem(true);
+                AddNewVersionItem(_p.isNewVersionAvailable);
                 return;
             }
             else if (args.PropertyName == "RunningSequence")
@@ -2187,8 +2188,8 @@ namespace SyreTra.ViewModel
         }
 
         /// <summary>
-        /// Syncs the check marks by position against Tasks.List, and skips positions beyond the
-        /// submenu's item count. Errors are shown through ErrorText.
+        /// Syncs the check marks with Tasks.List through each item's Tag (its task index). Errors
+        /// are shown through ErrorText.
         /// </summary>
         private void SetTaskChecked()
         {
@@ -2200,16 +2201,9 @@ namespace SyreTra.ViewModel
 
             try
             {
-               int i = 0;
-                foreach (TaskBase tb in _p.Tasks.List)
-                {
-                    if ( (_miImageCaptureTasks!=null) && ( _miImageCaptureTasks.Items.Count>i ) )
-                    {
-                        (_miImageCaptureTasks.Items[i] as MenuItem).IsChecked = tb.IsRunning;
-                    }
-
-                    i++;
-                }
+                if (_miImageCaptureTasks != null)
+                    foreach (MenuItem mi in _miImageCaptureTasks.Items)
+                        mi.IsChecked = _p.Tasks.List[(int)mi.Tag].IsRunning;
             }
             catch (Exception e)
             {

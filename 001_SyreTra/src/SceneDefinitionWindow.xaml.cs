@@ -1,0 +1,51 @@
+using System.ComponentModel;
+using System.Windows;
+using Xceed.Wpf.Toolkit.PropertyGrid;
+
+namespace SyreTra
+{
+    /// <summary>
+    /// Edits the scenes and sequences of the sequence file: a tree of both and a property grid for
+    /// the selected item (SceneDefinitionViewModel).
+    /// </summary>
+    public partial class SceneDefinitionWindow : Window
+    {
+        SceneDefinitionViewModel _vm;
+
+        /// <summary>
+        /// Creates the window over a new SceneDefinitionViewModel of the given client; the flags show
+        /// the scenes' and the sequences' branch of the tree.
+        /// </summary>
+        public SceneDefinitionWindow(Evvarix.SyreTra p, bool showScenes, bool showSequences)
+        {
+            InitializeComponent();
+            _vm = new SceneDefinitionViewModel(p) { tviScenes = tviScenes, tviSequences = tviSequences, CloseAction = Close };
+            tviScenes.Visibility = showScenes ? Visibility.Visible : Visibility.Collapsed;
+            tviSequences.Visibility = showSequences ? Visibility.Visible : Visibility.Collapsed;
+            DataContext = _vm;
+        }
+
+        private void Tree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            _vm.OnSelectedItemChanged(e.NewValue);
+        }
+
+        private void Grid_PreparePropertyItem(object sender, PropertyItemEventArgs e)
+        {
+            _vm.PreparePropertyItem_Settings(sender, e);
+        }
+
+        /// <summary>
+        /// Offers to save unsaved changes; Cancel keeps the window open.
+        /// </summary>
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            if (!_vm.HasChanged)
+                return;
+            MessageBoxResult r = MessageBox.Show(Properties.Resources.SaveChanges, Properties.Resources.Question, MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+            if (r == MessageBoxResult.Yes)
+                _vm.SaveFile();
+            e.Cancel = r == MessageBoxResult.Cancel;
+        }
+    }
+}
