@@ -14,7 +14,7 @@ namespace SyreTra
     {
         #region Fields
         LTUbisys _ccd;
-        ulong _selectedNetwork;
+        ZigbeeNetwork _selectedNetwork;
         #endregion
 
         #region Constructor
@@ -39,14 +39,14 @@ namespace SyreTra
         public bool HasNetworkChanged { get; private set; }
 
         /// <summary>
-        /// The extended PAN ids of the networks found by the last scan.
+        /// The networks found by the last scan.
         /// </summary>
-        public ObservableCollection<ulong> Networks { get; } = new ObservableCollection<ulong>();
+        public ObservableCollection<ZigbeeNetwork> Networks { get; } = new ObservableCollection<ZigbeeNetwork>();
 
         /// <summary>
         /// The network to join.
         /// </summary>
-        public ulong SelectedNetwork
+        public ZigbeeNetwork SelectedNetwork
         {
             get { return _selectedNetwork; }
             set { _selectedNetwork = value; RaisePropertyChanged("SelectedNetwork"); }
@@ -72,7 +72,7 @@ namespace SyreTra
         /// <summary>
         /// Joins the selected network.
         /// </summary>
-        public ICommand JoinCommand => new RelayCommand(() => Changed(_ccd.JoinNetwork(SelectedNetwork)), () => SelectedNetwork != 0);
+        public ICommand JoinCommand => new RelayCommand(() => Changed(_ccd.JoinNetwork(SelectedNetwork)), () => SelectedNetwork != null);
 
         /// <summary>
         /// Leaves the stick's network.
@@ -97,7 +97,7 @@ namespace SyreTra
         public void RefreshNetworks()
         {
             Networks.Clear();
-            foreach (ulong n in _ccd.ScanNetworks())
+            foreach (ZigbeeNetwork n in _ccd.ScanNetworks())
                 Networks.Add(n);
             RaisePropertyChanged("PANID");
             RaisePropertyChanged("ExtendedPANID");

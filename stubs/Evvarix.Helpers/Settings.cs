@@ -1,5 +1,6 @@
 // Stands in for the maker's helper library: the application settings, an INI file
-// <DataFolder>/<application name>.ini kept in memory; values are read and written in invariant culture.
+// <DataFolder>/<application name>.ini (or, while that is missing, <application name>.ini beside the
+// program) kept in memory; values are read and written in invariant culture.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -72,12 +73,14 @@ namespace Evvarix.Helpers
             {
                 _sections.Clear();
                 _dirty = false;
+                // Without a file in the data folder, the default file beside the program is read.
+                string path = File.Exists(FilePath) ? FilePath : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppName + ".ini");
                 try
                 {
-                    if (!File.Exists(FilePath))
+                    if (!File.Exists(path))
                         return;
                     Dictionary<string, string> section = Section("");
-                    foreach (string raw in File.ReadAllLines(FilePath))
+                    foreach (string raw in File.ReadAllLines(path))
                     {
                         string line = raw.Trim();
                         int eq = line.IndexOf('=');
@@ -89,7 +92,7 @@ namespace Evvarix.Helpers
                 }
                 catch (Exception ex)
                 {
-                    Logger.GetInstance().Error($"Settings: cannot read {FilePath}: {ex.Message}");
+                    Logger.GetInstance().Error($"Settings: cannot read {path}: {ex.Message}");
                 }
             }
         }

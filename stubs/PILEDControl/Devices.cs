@@ -2,17 +2,16 @@
 // Ubisys): the gateway base classes, the light and group tables, the enums and events the app uses.
 // The gateways themselves (ubisys Zigbee USB stick, Lunatone DALI USB interface) are in-memory stand-ins
 // (StandInGateway.cs, LTUbisys.cs, LTLunatone.cs); NeoLink.cs is a real UDP client of a NeoLink box.
-// Tables are saved as JSON files <DataFolder>/<section>.Devices.json and <section>.Groups.json.
+// Tables are saved as JSON files <Settings.DataFolder>/<section>.Devices.json and <section>.Groups.json.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
+using Evvarix.Helpers;
 using Newtonsoft.Json;
 
 namespace PILEDControl
@@ -298,16 +297,12 @@ namespace PILEDControl
         /// <summary>Writes the group table to &lt;DataFolder&gt;/&lt;section&gt;.Groups.json.</summary>
         public virtual void SaveGroups() => Save("Groups", Groups.Values.ToList());
 
-        /// <summary>Folder of the app's data: CommonApplicationData/&lt;entry assembly or process name&gt;.</summary>
-        static string DataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            Assembly.GetEntryAssembly()?.GetName().Name ?? Process.GetCurrentProcess().ProcessName);
-
-        string FileOf(string table) => Path.Combine(DataFolder, Section + "." + table + ".json");
+        string FileOf(string table) => Path.Combine(Settings.DataFolder, Section + "." + table + ".json");
 
         /// <summary>Writes one table file.</summary>
         protected void Save(string table, object content)
         {
-            Directory.CreateDirectory(DataFolder);
+            Directory.CreateDirectory(Settings.DataFolder);
             File.WriteAllText(FileOf(table), JsonConvert.SerializeObject(content, Formatting.Indented));
         }
 

@@ -12,6 +12,7 @@ using System.Threading;
 using Evvarix.Helpers;
 using NeoLinkBox;
 using PILEDControl;
+using Ubisys;
 using Xunit;
 
 namespace NeoLinkBox.Tests
@@ -33,16 +34,36 @@ namespace NeoLinkBox.Tests
         public readonly ColorControlDeviceGroups Gw;
         readonly UdpClient _app;
 
-        public Box(ColorControlDeviceGroups gateway = null)
+        static readonly string Folder = Directory.CreateTempSubdirectory("neolinkbox-tests").FullName;
+        static readonly string SequenceFile = Path.Combine(Folder, "Sequences.xml");
+
+        static Box()
+        {
+            ThreadPool.SetMinThreads(100, 100);   // every box blocks two pool threads (its send and receive loops)
+            // the stand-ins' settings (and the log) live in a temp folder; the lights join when a network opens
+            Settings.DataFolder = Folder;
+            Settings.GetInstance().Write("UBISYS", "JoinLights", "0x1A01:Desk,0x1A02:Door,0x1A03:Shelf,0x2B01:Wall:Switch,0x2B02:Hall:Motion,0x2B03:Spot:Light,0x2B04:Node:Unknown");
+            Settings.GetInstance().Write("LUNATONE", "JoinLights", "1:Ballast A,2:Ballast B,3:Ballast C");
+            File.WriteAllText(SequenceFile, "<Sequences><Sequence ID=\"3\"><Scene Duration=\"60\"/></Sequence></Sequences>");
+        }
+
+        /// <summary>a box on a connected gateway (ubisys, or Lunatone for dali) whose lights have joined</summary>
+        public Box(bool dali = false)
         {
             _app = BindInNamespace(Port);
-            Gw = gateway ?? Gateways.Ubisys();
+            Gw = dali ? new LTLunatone() : new LTUbisys();
+            Gw.Initialize("");
+            Gw.Connect();
+            Gw.PermitJoin(true);
+            Gw.PermitJoin(false);
             Server = new NeoLinkBoxServer(Port);
             Server.Start();
             Until(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(ep => ep.Port == Port), "server listens");
             Server.AddObserver(Gw);
             Server.DTCycle = new DaytimeCCT();
-            Server.Player = Gateways.Player((IColorControl)Gw);
+            // made off the test's synchronization context, as the app's player is made on its UI thread
+            Server.Player = System.Threading.Tasks.Task.Run(() => new SequencePlayer((IColorControl)Gw)).Result;
+            Assert.True(Server.Player.Load(SequenceFile, false));
         }
 
         /// <summary>sends a frame: mode byte, address byte, then the payload padded to 25 bytes</summary>
@@ -85,12 +106,19 @@ namespace NeoLinkBox.Tests
         /// <summary>the gateway's device with NeoLink number nr</summary>
         public KeyValuePair<ushort, DeviceData> Light(int nr) => Gw.Devices.First(d => d.Value.Nr == nr);
 
-        /// <summary>the stand-in's current state of a light, read back through a stored scene</summary>
+        /// <summary>the stand-in's current output of a light, read back through a stored scene (id 255)</summary>
         public DT8LampState State(ushort address)
         {
             var s = (IScene)Gw;
-            s.StoreScene(address, 0, 15, DestinationMode.DEVICE);
-            return s.ViewScene(address, 0, 15, DestinationMode.DEVICE);
+            s.StoreScene(address, 0, 255, DestinationMode.DEVICE);
+            return s.ViewScene(address, 0, 255, DestinationMode.DEVICE);
+        }
+
+        /// <summary>seconds the light still identifies, read as the ZCL attribute IdentifyTime</summary>
+        public int IdentifyTime(ushort address)
+        {
+            ((LTUbisys)Gw).ReadAttributes(address, CLUSTER_ID.IDENTIFY, new List<int> { 0 });
+            return int.Parse(Gw.Devices[address].Attributes[CLUSTER_ID.IDENTIFY][0].StringVal);
         }
 
         public static void Until(Func<bool> done, string what, int ms = 3000)
@@ -134,7 +162,9 @@ namespace NeoLinkBox.Tests
 
         public void Dispose()
         {
-            Server.Dispose();
+            Server.Stop();   // as App.OnExit stops it (Dispose at once would race the listener's end)
+            Server.Player.Dispose();
+            Server.DTCycle.Dispose();
             _app.Dispose();
         }
     }
