@@ -141,7 +141,7 @@ namespace PILEDControl
         [JsonIgnore]
         public ReadOnlyDictionary<Ubisys.CLUSTER_ID, Dictionary<int, Ubisys.ZB_Attribute>> Attributes { get; set; }
 
-        [JsonProperty] internal DT8LampState State = new DT8LampState { Level = 254 };
+        [JsonProperty] internal DT8LampState State;
         [JsonProperty] internal Dictionary<int, DT8LampState> Scenes = new Dictionary<int, DT8LampState>();     // key groupId << 8 | sceneId
         [JsonProperty] internal Dictionary<ushort, string> GroupNames = new Dictionary<ushort, string>();
         [JsonProperty] internal DateTime IdentifyUntil;

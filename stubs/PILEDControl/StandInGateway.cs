@@ -83,7 +83,8 @@ namespace PILEDControl
                     Address = address,
                     Nr = nr,
                     Name = f.Length > 1 ? f[1].Trim() : "",
-                    type = f.Length > 2 ? (ZigbeeDevice)Enum.Parse(typeof(ZigbeeDevice), f[2].Trim(), true) : ZigbeeDevice.LightBulb
+                    type = f.Length > 2 ? (ZigbeeDevice)Enum.Parse(typeof(ZigbeeDevice), f[2].Trim(), true) : ZigbeeDevice.LightBulb,
+                    State = new DT8LampState { Level = 254 }    // a joining light is on at full level
                 });
             }
         }

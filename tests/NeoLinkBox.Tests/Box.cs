@@ -26,7 +26,7 @@ namespace NeoLinkBox.Tests
     {
         const string Ns = "nlbtest";
         static readonly IPAddress BoxIp = IPAddress.Parse("10.213.7.1"), AppIp = IPAddress.Parse("10.213.7.2");
-        static int _lastPort = 47300;
+        static int _lastPort = 24100;   // below the ephemeral ports, which the box's send socket takes
         static readonly byte[] Probe = { 4, 0, 0x5A };   // Network_Status sub-mode 4: answered with data[1] = 0
 
         public readonly int Port = Interlocked.Increment(ref _lastPort);
