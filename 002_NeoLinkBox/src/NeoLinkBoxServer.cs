@@ -825,20 +825,20 @@ namespace NeoLinkBox
 			{
 				case 0: //store
 
-					ccd.StoreScene(frame.shortAddress, 0, scenenr, frame.mode);
+					ccd.StoreScene(frame.shortAddress, 0, scenenr, DestinationMode.GROUP);
 					break;
 
 				case 1:     //remove
-					ccd.RemoveScene(frame.shortAddress, 0, scenenr, frame.mode);
+					ccd.RemoveScene(frame.shortAddress, 0, scenenr, DestinationMode.GROUP);
 					break;
 
 				case 2: //remove all Scenes
 
-					ccd.RemoveAllScenes(frame.shortAddress, 0, frame.mode);
+					ccd.RemoveAllScenes(frame.shortAddress, 0, DestinationMode.GROUP);
 					break;
 
 				case 3:
-					ccd.RecallScene(frame.shortAddress, 0, scenenr, frame.mode);
+					ccd.RecallScene(frame.shortAddress, 0, scenenr, DestinationMode.GROUP);
 					break;
 
 				default:

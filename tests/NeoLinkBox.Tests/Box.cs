@@ -10,7 +10,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Evvarix.Helpers;
-using NeoLinkBox;
 using PILEDControl;
 using Ubisys;
 using Xunit;
@@ -61,7 +60,7 @@ namespace NeoLinkBox.Tests
             Until(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(ep => ep.Port == Port), "server listens");
             Server.AddObserver(Gw);
             Server.DTCycle = new DaytimeCCT();
-            // made off the test's synchronization context, as the app's player is made on its UI thread
+            // made outside xunit's synchronization context, so the player raises its events on its timer threads
             Server.Player = System.Threading.Tasks.Task.Run(() => new SequencePlayer((IColorControl)Gw)).Result;
             Assert.True(Server.Player.Load(SequenceFile, false));
         }

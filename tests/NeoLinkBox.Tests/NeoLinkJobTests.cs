@@ -162,11 +162,10 @@ namespace NeoLinkBox.Tests
             Assert.Equal((ColorStatus.xy, 20493, 21561, 100), (s.state, s.x, s.y, s.fadetime));
         }
 
-        [Theory]
-        [InlineData(2)]     // a light
-        [InlineData(216)]   // group 16
-        public void SceneConfig_StoresRecallsRemovesAndRemovesAll(byte address)
+        [Fact]
+        public void SceneConfig_StoresRecallsRemovesAndRemovesAll()
         {
+            const byte address = 216;   // group 16: the box sends scene commands to a group
             using var box = new Box();
             ushort a = box.Light(2).Key;
             var (light, scenes) = ((IColorControl)box.Gw, (IScene)box.Gw);
@@ -204,7 +203,7 @@ namespace NeoLinkBox.Tests
             Assert.Empty(box.Replies());
             Assert.False(cycle.IsEnabled);
 
-            box.Send(NeoLinkMode_Scene_Call, 0, 3, 0);
+            box.Send(NeoLinkMode_Scene_Call, 0, 3, 0);   // polled, not probed: every frame but Brightness stops the sequences
             Box.Until(() => sequences.isSequenceRunning, "sequence 3 plays");
             Assert.Equal(3, Assert.Single(sequences.ListRunning).ID);
             box.Send(NeoLinkMode_Scene_Call, 0, 3, 24);
