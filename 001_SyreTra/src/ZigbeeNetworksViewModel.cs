@@ -56,11 +56,6 @@ namespace SyreTra
         /// The PAN id of the network the stick is in.
         /// </summary>
         public ushort PANID => _ccd.PANID;
-
-        /// <summary>
-        /// The extended PAN id of the network the stick is in; 0 when it is in none.
-        /// </summary>
-        public ulong ExtendedPANID => _ccd.ExtendedPANID;
         #endregion
 
         #region Commands
@@ -100,7 +95,6 @@ namespace SyreTra
             foreach (ZigbeeNetwork n in _ccd.ScanNetworks())
                 Networks.Add(n);
             RaisePropertyChanged("PANID");
-            RaisePropertyChanged("ExtendedPANID");
         }
 
         void Changed(bool ok)

@@ -30,9 +30,6 @@ namespace PILEDControl
         /// <summary>Started by <see cref="SequencePlayer.Autostart"/> when the program starts.</summary>
         public bool Autostart { get; set; }
 
-        /// <summary>Starts again with the first scene after the last one instead of stopping.</summary>
-        public bool Loop { get; set; }
-
         /// <summary>The scenes in playing order.</summary>
         [Browsable(false)]
         public Scenes Scenes { get; private set; }
@@ -63,7 +60,6 @@ namespace PILEDControl
         {
             SequencesParent = parent;
             Autostart = SceneFiles.Get(data, "Autostart", false);
-            Loop = SceneFiles.Get(data, "Loop", false);
             Scenes = new Scenes(null, this);
             if (data != null)
                 foreach (XElement e in data.Elements("Scene"))
@@ -75,7 +71,6 @@ namespace PILEDControl
         {
             SequencesParent = other.SequencesParent;
             Autostart = other.Autostart;
-            Loop = other.Loop;
             Scenes = new Scenes(null, this);
             foreach (Scene s in other.Scenes)
                 Scenes.Add(new Scene(s) { ScenesParent = Scenes });
@@ -136,7 +131,7 @@ namespace PILEDControl
                 _active = true;
                 _paused = false;
                 _next = 0;
-                _loop = loop || Loop;
+                _loop = loop;
                 _timer = new Timer(Tick);
             }
             SequencesParent?.Player?.RaiseStart(this);
@@ -190,7 +185,7 @@ namespace PILEDControl
         /// <summary>The &lt;Sequence&gt; element of this sequence.</summary>
         internal XElement ToXml()
         {
-            return ToXml("Sequence", new XAttribute("Autostart", Autostart), new XAttribute("Loop", Loop), Scenes.Select(s => s.ToXml()));
+            return ToXml("Sequence", new XAttribute("Autostart", Autostart), Scenes.Select(s => s.ToXml()));
         }
         #endregion
     }

@@ -9,14 +9,14 @@
 //       <Setting Mode="CCT" Brightness="200" CCT="2700" x="0.4599" y="0.4106"
 //                RGB="255,255,255" FadeTime="500" Groups=""/>
 //     </Scene>
-//     <Sequence ID="0" Name="Morning" Image="" Autostart="false" Loop="true">
+//     <Sequence ID="0" Name="Morning" Image="" Autostart="false">
 //       <Scene ...> <Setting .../> </Scene>       the scenes of the sequence, in playing order
 //     </Sequence>
 //   </Sequences>
 //
 // Every attribute may be left out (defaults: ID = position, Name "Scene n"/"Sequence n", Duration 10 s,
 // Mode CCT, Brightness 255, CCT 4000 K, xy of the CCT, RGB 255,255,255, FadeTime 0 ms, Groups none,
-// Autostart/Loop false). Mode: CCT|TemperatureQuick (native CCT), INSTCCT|TemperatureDuvPlus and
+// Autostart false). Mode: CCT|TemperatureQuick (native CCT), INSTCCT|TemperatureDuvPlus and
 // EXPERT|TemperatureData (sent as x/y), RGB, BRIGHTNESS|BrightnessQuick (brightness only).
 // Brightness -1 and CCT 0 leave the light's value unchanged. Duration: seconds a scene holds in a
 // sequence. FadeTime: milliseconds. Groups: group ids separated by commas; a setting without groups
@@ -148,8 +148,8 @@ namespace PILEDControl
 
         /// <summary>
         /// Starts sequence <paramref name="id"/> with its first scene at <paramref name="start"/>;
-        /// one that is playing starts again. With <paramref name="loop"/> it repeats even if not
-        /// marked Loop. <paramref name="audio"/> is accepted for the caller; this player has no sound.
+        /// one that is playing starts again. With <paramref name="loop"/> it starts again with the
+        /// first scene after the last. <paramref name="audio"/> is accepted for the caller; this player has no sound.
         /// </summary>
         public void Start(uint id, DateTime start, bool loop = false, bool audio = false)
         {

@@ -36,7 +36,7 @@ namespace AForge.Video
     public delegate void VideoSourceErrorEventHandler(object sender, VideoSourceErrorEventArgs eventArgs);
 
     /// <summary>Why a video source stopped.</summary>
-    public enum ReasonToFinishPlaying { EndOfStreamReached, StoppedByUser, DeviceLost, VideoSourceError }
+    public enum ReasonToFinishPlaying { StoppedByUser, VideoSourceError }
 
     /// <summary>Handler of the end of playing.</summary>
     public delegate void PlayingFinishedEventHandler(object sender, ReasonToFinishPlaying reason);

@@ -56,13 +56,9 @@ namespace Ded.Tutorial.Wpf.CoverFlow.FlowComponent
         ImageSource GetThumbnail(string host, string path);
     }
 
-    /// <summary>One cover: its image and the object it stands for.</summary>
+    /// <summary>One cover: the object it stands for.</summary>
     public class CoverData
     {
-        /// <summary>The machine the image is on.</summary>
-        public string Host;
-        /// <summary>The image path.</summary>
-        public string Path;
         /// <summary>The object the cover stands for.</summary>
         public object o;
     }
@@ -132,10 +128,10 @@ namespace Ded.Tutorial.Wpf.CoverFlow.FlowComponent
         public List<CoverData> List { get; } = new List<CoverData>();
 
         /// <summary>Shows or hides the start button.</summary>
-        public Visibility ButtonStartVisibility { get => _start.Visibility; set => _start.Visibility = value; }
+        public Visibility ButtonStartVisibility { set => _start.Visibility = value; }
 
         /// <summary>Shows or hides the stop button.</summary>
-        public Visibility ButtonStopVisibility { get => _stop.Visibility; set => _stop.Visibility = value; }
+        public Visibility ButtonStopVisibility { set => _stop.Visibility = value; }
 
         private CoverData Current => _index < Count ? List[_index] : null;
         #endregion
@@ -157,7 +153,7 @@ namespace Ded.Tutorial.Wpf.CoverFlow.FlowComponent
         /// </summary>
         public void Add(string host, string imagePath, object o)
         {
-            CoverData data = new CoverData { Host = host, Path = imagePath, o = o };
+            CoverData data = new CoverData { o = o };
             Image cover = new Image { Source = _cache?.GetThumbnail(host, imagePath), Width = CoverSize, Height = CoverSize, RenderTransformOrigin = new Point(0.5, 0.5) };
             cover.MouseLeftButtonUp += (s, e) =>
             {

@@ -108,8 +108,6 @@ namespace GongSolutions.Wpf.DragDrop
         public static readonly DependencyProperty IsDragSourceProperty = DependencyProperty.RegisterAttached("IsDragSource", typeof(bool), typeof(DragDrop),
             new PropertyMetadata(false, (d, e) => Hook((UIElement)d, (bool)e.NewValue, (UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(SourceDown)),
                 (UIElement.PreviewMouseMoveEvent, new MouseEventHandler(SourceMove)), (UIElement.PreviewMouseLeftButtonUpEvent, new MouseButtonEventHandler(SourceUp)))));
-        /// <summary>Gets <see cref="IsDragSourceProperty"/>.</summary>
-        public static bool GetIsDragSource(UIElement target) => (bool)target.GetValue(IsDragSourceProperty);
         /// <summary>Sets <see cref="IsDragSourceProperty"/>.</summary>
         public static void SetIsDragSource(UIElement target, bool value) => target.SetValue(IsDragSourceProperty, value);
 
@@ -121,8 +119,6 @@ namespace GongSolutions.Wpf.DragDrop
                 Hook((UIElement)d, (bool)e.NewValue, (UIElement.PreviewDragEnterEvent, new DragEventHandler(TargetDragOver)),
                     (UIElement.PreviewDragOverEvent, new DragEventHandler(TargetDragOver)), (UIElement.PreviewDropEvent, new DragEventHandler(TargetDrop)));
             }));
-        /// <summary>Gets <see cref="IsDropTargetProperty"/>.</summary>
-        public static bool GetIsDropTarget(UIElement target) => (bool)target.GetValue(IsDropTargetProperty);
         /// <summary>Sets <see cref="IsDropTargetProperty"/>.</summary>
         public static void SetIsDropTarget(UIElement target, bool value) => target.SetValue(IsDropTargetProperty, value);
 

@@ -18,9 +18,9 @@ using System.Windows.Threading;
 namespace Hardcodet.Wpf.TaskbarNotification
 {
     /// <summary>
-    /// The symbol of a standard balloon tip.
+    /// The symbol of a standard balloon tip (the values of Windows Forms' ToolTipIcon).
     /// </summary>
-    public enum BalloonIcon { None, Info, Warning, Error }
+    public enum BalloonIcon { Info = 1, Error = 3 }
 
     /// <summary>
     /// A notification area icon. The context menu opens on a right click and shares the icon's DataContext;

@@ -61,13 +61,10 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
     public class PropertyItemEventArgs : RoutedEventArgs
     {
         /// <summary>Creates the arguments.</summary>
-        public PropertyItemEventArgs(RoutedEvent routedEvent, object source, PropertyItem propertyItem, object item) : base(routedEvent, source)
+        public PropertyItemEventArgs(RoutedEvent routedEvent, object source, object item) : base(routedEvent, source)
         {
-            PropertyItem = propertyItem;
             Item = item;
         }
-        /// <summary>The prepared item.</summary>
-        public PropertyItem PropertyItem { get; }
         /// <summary>The prepared item.</summary>
         public object Item { get; }
     }
@@ -124,7 +121,7 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
                 PropertyItem item = new PropertyItem { ParentElement = this, IsReadOnly = pd.IsReadOnly, DisplayName = pd.DisplayName };
                 BindingOperations.SetBinding(item, PropertyItem.ValueProperty, new Binding(pd.Name) { Source = o, Mode = pd.IsReadOnly ? BindingMode.OneWay : BindingMode.TwoWay });
                 item.Editor = TypeEditor(pd, item) ?? DefaultEditor(pd, o);
-                RaiseEvent(new PropertyItemEventArgs(PreparePropertyItemEvent, this, item, item));
+                RaiseEvent(new PropertyItemEventArgs(PreparePropertyItemEvent, this, item));
                 grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 TextBlock label = new TextBlock { Text = item.DisplayName, Margin = new Thickness(4, 2, 8, 2), VerticalAlignment = VerticalAlignment.Center };
                 if (!string.IsNullOrEmpty(pd.Description))
