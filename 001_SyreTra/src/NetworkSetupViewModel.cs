@@ -512,6 +512,8 @@ namespace SyreTra
                     _syreTra.PropertyChanged += PropertyChangedHandler;
                     ChangeLongDescription();
                 }
+                // The window binds before syreTra is set: every value read through it is new now.
+                RaisePropertyChanged(string.Empty);
             }
         }
         #endregion

@@ -290,6 +290,8 @@ namespace SyreTra
                     // Register Event
                     _p.PropertyChanged += this.PropertyChangedHandler;
                 }
+                // The window binds before syreTra is set: every value read through it is new now.
+                RaisePropertyChanged(string.Empty);
             }
         }
 

@@ -226,6 +226,8 @@ namespace SyreTra.ViewModel {
                         this._ccd = this._syreTra.AssignedColorControlDevice as ColorControlDeviceGroups;
                         this._syreTra.PropertyChanged += new PropertyChangedEventHandler(this.PropertyChangedHandler);
                     }
+                    // The window binds before syreTra is set: every value read through it is new now.
+                    RaisePropertyChanged(string.Empty);
                 }
             } 
         }
