@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Controls;
 using Xceed.Wpf.Toolkit.PropertyGrid;
 
 namespace SyreTra
@@ -23,6 +24,13 @@ namespace SyreTra
             tviScenes.Visibility = showScenes ? Visibility.Visible : Visibility.Collapsed;
             tviSequences.Visibility = showSequences ? Visibility.Visible : Visibility.Collapsed;
             DataContext = _vm;
+            // A file opened in the editor comes with new scene and sequence lists of the player: the tree takes them up.
+            _vm.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == "ActualFileName")
+                    foreach (TreeViewItem t in new[] { tviScenes, tviSequences })
+                        t.GetBindingExpression(ItemsControl.ItemsSourceProperty).UpdateTarget();
+            };
         }
 
         private void Tree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)

@@ -257,8 +257,9 @@ namespace PILEDControl
         {
             _watcher?.Dispose();
             _watcher = null;
-            string dir = Path.GetDirectoryName(SequenceFile);
-            if (SequenceFile.Length == 0 || !Directory.Exists(dir))
+            // .NET Framework's GetDirectoryName throws for an empty path, so the length is checked first.
+            string dir = SequenceFile.Length == 0 ? "" : Path.GetDirectoryName(SequenceFile);
+            if (!Directory.Exists(dir))
                 return;
             _watcher = new FileSystemWatcher(dir, Path.GetFileName(SequenceFile));
             FileSystemEventHandler h = (o, e) => _reload.Change(500, Timeout.Infinite);

@@ -48,6 +48,9 @@ namespace Hardcodet.Wpf.TaskbarNotification
                     LeftClickCommand.Execute(null);
             };
             _icon.Visible = true;
+            // The app never disposes the icon: it leaves the notification area when the application exits.
+            if (Application.Current != null)
+                Application.Current.Exit += (s, e) => Dispose();
         }
         #endregion
 

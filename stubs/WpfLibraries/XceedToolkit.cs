@@ -165,7 +165,8 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
             }
             else if (t.IsEnum)
             {
-                editor = new ComboBox { ItemsSource = Enum.GetValues(t), IsEnabled = !pd.IsReadOnly };
+                // Names that share a value (the app's enums have aliases) are listed once.
+                editor = new ComboBox { ItemsSource = Enum.GetValues(t).Cast<object>().Distinct().ToList(), IsEnabled = !pd.IsReadOnly };
                 editor.SetBinding(ComboBox.SelectedItemProperty, b);
             }
             else
