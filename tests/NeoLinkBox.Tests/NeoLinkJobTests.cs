@@ -83,6 +83,9 @@ namespace NeoLinkBox.Tests
             Assert.Equal(0, box.Ask(NeoLinkMode_Group_Config, 1, 0, 2)[2]);
             Assert.Empty(light.Groups);
             Assert.DoesNotContain(a, box.Gw.Groups[4].Devices);
+
+            Assert.Equal(1, box.Ask(NeoLinkMode_Group_Config, 1, 9, 1)[2]);   // a group that does not exist: failed
+            Assert.Equal(1, box.Ask(NeoLinkMode_Group_Config, 1, 4, 7)[2]);   // an unknown command: failed
         }
 
         [Fact]
