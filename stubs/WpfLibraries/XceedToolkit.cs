@@ -45,9 +45,46 @@ namespace Xceed.Wpf.Toolkit
     }
 
     /// <summary>
-    /// A combo box for choosing several items; the app only places it.
+    /// Items to tick, in a row; <see cref="SelectedValue"/> holds the ticked items' <see cref="ValueMemberPath"/> values
+    /// joined by commas (e.g. "1,3").
     /// </summary>
-    public class CheckComboBox : ComboBox { }
+    public class CheckComboBox : ItemsControl
+    {
+        /// <summary>The ticked items' values, joined by commas; binds two-way.</summary>
+        public static readonly DependencyProperty SelectedValueProperty = DependencyProperty.Register("SelectedValue", typeof(string), typeof(CheckComboBox),
+            new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((CheckComboBox)d).Tick()));
+        /// <summary>The ticked items' values, joined by commas.</summary>
+        public string SelectedValue { get => (string)GetValue(SelectedValueProperty); set => SetValue(SelectedValueProperty, value); }
+        /// <summary>The item property that gives an item's value.</summary>
+        public string ValueMemberPath { get; set; }
+
+        public CheckComboBox()
+        {
+            ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)));
+        }
+
+        private string ValueOf(object item) => Convert.ToString(ValueMemberPath == null ? item : item.GetType().GetProperty(ValueMemberPath).GetValue(item));
+
+        private bool Ticked(object item) => (SelectedValue ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Contains(ValueOf(item));
+
+        private void Tick()
+        {
+            foreach (var item in Items)
+                if (ItemContainerGenerator.ContainerFromItem(item) is CheckBox cb)
+                    cb.IsChecked = Ticked(item);
+        }
+
+        protected override DependencyObject GetContainerForItemOverride() => new CheckBox { Margin = new Thickness(0, 0, 8, 0) };
+
+        protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
+        {
+            base.PrepareContainerForItemOverride(element, item);
+            var cb = (CheckBox)element;
+            cb.IsChecked = Ticked(item);
+            cb.Click += (s, e) => SelectedValue = string.Join(",", Items.Cast<object>()
+                .Where(i => (ItemContainerGenerator.ContainerFromItem(i) as CheckBox)?.IsChecked == true).Select(ValueOf));
+        }
+    }
 }
 
 namespace Xceed.Wpf.Toolkit.PropertyGrid
