@@ -120,7 +120,7 @@ namespace Evvarix.Helpers
             }
             try
             {
-                Type t = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+                Type t = typeof(T);
                 object value;
                 if (t == typeof(string))
                     value = text;
@@ -128,8 +128,8 @@ namespace Evvarix.Helpers
                     value = Enum.Parse(t, text, true);
                 else if (t == typeof(IPAddress))
                     value = IPAddress.Parse(text);
-                else if (t == typeof(double) || t == typeof(float) || t == typeof(decimal))
-                    value = Convert.ChangeType(double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture), t, CultureInfo.InvariantCulture);
+                else if (t == typeof(double))
+                    value = double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
                 else
                     value = Convert.ChangeType(text, t, CultureInfo.InvariantCulture);
                 return (T)value;

@@ -286,7 +286,6 @@ namespace PILEDControl
             return Groups.TryRemove(groupId, out g);
         }
 
-
         #endregion
 
         #region Persistence

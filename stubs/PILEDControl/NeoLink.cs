@@ -45,8 +45,8 @@ namespace PILEDControl
         {
             Settings s = Settings.GetInstance();
             if (!IPAddress.TryParse(ipAddress ?? "", out IPAddress ip) || ip.Equals(IPAddress.None) || ip.Equals(IPAddress.Any))
-                IPAddress.TryParse(s.Read<string>("NEOLINK_UDP", "IPAddress", "") ?? "", out ip);
-            DeviceInfo.ipAddress = ip ?? IPAddress.None;
+                ip = s.Read("NEOLINK_UDP", "IPAddress", IPAddress.None);
+            DeviceInfo.ipAddress = ip;
             _port = s.Read<int>("NeoLinkBox", "UdpPort", 1025);
             isInitialized = !DeviceInfo.ipAddress.Equals(IPAddress.None);
         }

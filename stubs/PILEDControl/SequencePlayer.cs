@@ -141,8 +141,9 @@ namespace PILEDControl
         /// <summary>Writes the scenes and sequences to <paramref name="file"/>, which becomes <see cref="SequenceFile"/>.</summary>
         public void SaveAs(string file)
         {
-            Write(Path.GetFullPath(file));
-            SequenceFile = Path.GetFullPath(file);
+            string path = Path.GetFullPath(file);
+            Write(path);
+            SequenceFile = path;
             Watch();
         }
 

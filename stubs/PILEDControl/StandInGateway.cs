@@ -100,7 +100,7 @@ namespace PILEDControl
             => Setting(key).Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(e => e.Split(':'));
 
         /// <summary>A text setting of the gateway's section.</summary>
-        protected string Setting(string key) => Settings.GetInstance().Read<string>(Section, key, "") ?? "";
+        protected string Setting(string key) => Settings.GetInstance().Read<string>(Section, key, "");
 
         /// <summary>A decimal or 0x-hex number.</summary>
         protected static ulong Number(string s)

@@ -22,7 +22,8 @@ namespace Evvarix.CIEChart
         /// <summary>
         /// The lamp's primaries red, green and blue; the app sends RGB as sRGB, so these are the sRGB primaries.
         /// </summary>
-        static readonly CIECoords[] Primaries = { new CIECoords(0.64, 0.33), new CIECoords(0.30, 0.60), new CIECoords(0.15, 0.06) };
+        static readonly CIECoords[] Primaries = new[] { new RGB(255, 0, 0), new RGB(0, 255, 0), new RGB(0, 0, 255) }
+            .Select(c => Photometric.RGB2xy(c, RGBWorkingSpace.sRGB)).ToArray();
         #endregion
 
         #region Properties
