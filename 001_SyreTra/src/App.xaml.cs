@@ -315,6 +315,8 @@ namespace SyreTra
         {
             SyreTra.Properties.Settings.Default.IsRestarting = true;
             SyreTra.Properties.Settings.Default.Save();
+            // The new process reads the settings from disk, so what the editors wrote goes there first.
+            Evvarix.Helpers.Settings.GetInstance().Flush();
 
             Process.Start(Application.ResourceAssembly.Location);
             Application.Current.Shutdown();

@@ -1217,6 +1217,7 @@ namespace SyreTra
                     LightPropertyWindow dialog = new LightPropertyWindow(_currentDevice, _ccd);
                     dialog.FontSize = Evvarix.Helpers.Settings.GetInstance().Read<double>("SyreTra", "FontSize", 14);
                     dialog.ShowDialog();
+                    RaiseLightsChanged();
                 }
             }
             catch (Exception ex)

@@ -12,6 +12,7 @@ namespace SyreTra
     public partial class SceneDefinitionWindow : Window
     {
         SceneDefinitionViewModel _vm;
+        Evvarix.SyreTra _p;
 
         /// <summary>
         /// Creates the window over a new SceneDefinitionViewModel of the given client; the flags show
@@ -20,6 +21,7 @@ namespace SyreTra
         public SceneDefinitionWindow(Evvarix.SyreTra p, bool showScenes, bool showSequences)
         {
             InitializeComponent();
+            _p = p;
             _vm = new SceneDefinitionViewModel(p) { tviScenes = tviScenes, tviSequences = tviSequences, CloseAction = Close };
             tviScenes.Visibility = showScenes ? Visibility.Visible : Visibility.Collapsed;
             tviSequences.Visibility = showSequences ? Visibility.Visible : Visibility.Collapsed;
@@ -44,7 +46,7 @@ namespace SyreTra
         }
 
         /// <summary>
-        /// Offers to save unsaved changes; Cancel keeps the window open.
+        /// Offers to save unsaved changes; No gives the player its file back, Cancel keeps the window open.
         /// </summary>
         private void Window_Closing(object sender, CancelEventArgs e)
         {
@@ -53,6 +55,8 @@ namespace SyreTra
             MessageBoxResult r = MessageBox.Show(Properties.Resources.SaveChanges, Properties.Resources.Question, MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
             if (r == MessageBoxResult.Yes)
                 _vm.SaveFile();
+            else if (r == MessageBoxResult.No)
+                _p.Player.Load(_p.Player.SequenceFile, false);
             e.Cancel = r == MessageBoxResult.Cancel;
         }
     }

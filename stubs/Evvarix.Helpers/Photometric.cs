@@ -2,6 +2,9 @@
 // Planckian locus by the cubic spline of Kim et al., CCT and Duv from xy by a nearest-point search on
 // that locus in the CIE 1960 uv plane (Duv signed as in ANSI C78.377), sRGB (IEC 61966-2-1) <-> XYZ <-> xy.
 using System;
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
 
 namespace Evvarix.Helpers
 {
@@ -9,6 +12,7 @@ namespace Evvarix.Helpers
     /// <summary>
     /// CIE 1931 chromaticity coordinates (x, y), each in 0..1.
     /// </summary>
+    [TypeConverter(typeof(CIECoordsConverter))]
     public class CIECoords
     {
         /// <summary>Creates (0, 0).</summary>
@@ -43,6 +47,7 @@ namespace Evvarix.Helpers
     /// <summary>
     /// A gamma-encoded colour of 8 bits per channel; R/G/B and r/g/b name the same channels.
     /// </summary>
+    [TypeConverter(typeof(RGBConverter))]
     public class RGB
     {
         /// <summary>Creates black.</summary>
@@ -63,6 +68,50 @@ namespace Evvarix.Helpers
         public byte g { get => G; set => G = value; }
         /// <summary>Blue (same channel as B).</summary>
         public byte b { get => B; set => B = value; }
+    }
+
+    /// <summary>Reads and writes a <see cref="CIECoords"/> as the text "x,y" (e.g. "0.3127,0.3290"), so editors can set it.</summary>
+    public class CIECoordsConverter : TypeConverter
+    {
+        /// <inheritdoc/>
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType) => sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+
+        /// <inheritdoc/>
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            if (!(value is string s))
+                return base.ConvertFrom(context, culture, value);
+            double[] v = s.Split(',').Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+            if (v.Length != 2)
+                throw new FormatException("x,y expected");
+            return new CIECoords(v[0], v[1]);
+        }
+
+        /// <inheritdoc/>
+        public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType) =>
+            destinationType == typeof(string) && value is CIECoords c ? FormattableString.Invariant($"{c.x:0.0000},{c.y:0.0000}") : base.ConvertTo(context, culture, value, destinationType);
+    }
+
+    /// <summary>Reads and writes an <see cref="RGB"/> as the text "r,g,b" (e.g. "255,0,0"), so editors can set it.</summary>
+    public class RGBConverter : TypeConverter
+    {
+        /// <inheritdoc/>
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType) => sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+
+        /// <inheritdoc/>
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+        {
+            if (!(value is string s))
+                return base.ConvertFrom(context, culture, value);
+            byte[] v = s.Split(',').Select(p => byte.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+            if (v.Length != 3)
+                throw new FormatException("r,g,b expected");
+            return new RGB(v[0], v[1], v[2]);
+        }
+
+        /// <inheritdoc/>
+        public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType) =>
+            destinationType == typeof(string) && value is RGB c ? $"{c.R},{c.G},{c.B}" : base.ConvertTo(context, culture, value, destinationType);
     }
 
     /// <summary>

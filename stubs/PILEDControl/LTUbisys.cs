@@ -90,8 +90,9 @@ namespace PILEDControl
             return found;
         }
 
-        /// <summary>Leaves the current network and joins the given one as a router.</summary>
-        public bool JoinNetwork(ZigbeeNetwork network) => SetNetwork(network, (ushort)Rnd.Next(1, 0xFFF8));
+        /// <summary>Leaves the current network and joins the given one as a router; joining the network the stick is in changes nothing.</summary>
+        public bool JoinNetwork(ZigbeeNetwork network)
+            => (_network != null && network?.ExtendedPANID == _network.ExtendedPANID) || SetNetwork(network, (ushort)Rnd.Next(1, 0xFFF8));
 
         /// <summary>Leaves the current network; the stick then has none.</summary>
         public bool LeaveNetwork() => SetNetwork(null, 0);

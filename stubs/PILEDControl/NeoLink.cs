@@ -144,6 +144,9 @@ namespace PILEDControl
                     try
                     {
                         SetPermit(open);
+                        // lights that joined show once the box's table is read again (off this thread: Request waits on it)
+                        if (!open)
+                            System.Threading.Tasks.Task.Run(() => GetNetworkState());
                     }
                     catch (Exception e)
                     {
@@ -199,12 +202,13 @@ namespace PILEDControl
         /// <summary>Opens (true) or closes the box's network; AssociationPermit and OnPermitJoin follow the box's answers.</summary>
         public override void PermitJoin(bool permit) => Request(NeoLinkMode.NeoLinkMode_Network, 0, 2, (byte)(permit ? 0 : 2));
 
-        /// <summary>Asks the box to release a light (the frame carries the address given).</summary>
+        /// <summary>Asks the box to release a light (the frame carries the address given); the box knows lights by short
+        /// address, which it never reports, so its table is read again to show what it still holds.</summary>
         public override void ReleaseDevice(ushort address)
         {
             NeoLinkData r = Request(NeoLinkMode.NeoLinkMode_Network, 0, Join(new byte[] { 3, 0, 0, 0, 0 }, BitConverter.GetBytes(address)));
             if (r != null && r.data[1] == 0)
-                Targets(address).ForEach(Leave);
+                GetNetworkState();
         }
 
         /// <summary>Resets the box's network; the lights leave when the box reports none left.</summary>

@@ -67,7 +67,7 @@ namespace PILEDControl
         public event SequencePlayerDelegate DoOnStart;
         /// <summary>Raised when a sequence ends or is stopped.</summary>
         public event SequencePlayerDelegate DoOnStop;
-        /// <summary>Raised after the file changed on disk and was read again.</summary>
+        /// <summary>Raised after the file changed on disk and was read again, or Load read a file.</summary>
         public event OnSequencesReloadedDelegate OnSequencesReloaded;
         /// <summary>Raised before each setting of a playing scene is sent.</summary>
         public event OnBeforeNextSceneSettingDelegate OnBeforeNextSceneSetting;
@@ -108,7 +108,8 @@ namespace PILEDControl
         /// Stops every sequence and reads <paramref name="file"/>; an empty name gives an empty
         /// player. On failure the exception is kept in <see cref="SequencePlayerParseException"/>,
         /// the previous scenes and file name stay and false is returned. With <paramref name="autostart"/> the
-        /// sequences marked Autostart are started after a good read. The file is watched for changes.
+        /// sequences marked Autostart are started after a good read. The file is watched for changes, and
+        /// OnSequencesReloaded tells the attached handlers that the lists were replaced.
         /// </summary>
         public bool Load(string file, bool autostart)
         {
@@ -126,6 +127,7 @@ namespace PILEDControl
             }
             SequenceFile = path;
             Watch();
+            Raise(() => OnSequencesReloaded?.Invoke(this));
             if (autostart)
                 Autostart();
             return true;

@@ -214,9 +214,19 @@ namespace PILEDControl
 
         static int Key(uint groupId, byte sceneId) => (int)(groupId << 8 | sceneId);
 
+        /// <summary>The target lights' stored scenes change; a lamp keeps them over a restart, so the light table is written.</summary>
+        void ChangeScenes(uint address, DestinationMode mode, Action<DeviceData> change)
+        {
+            lock (Devices)   // the app and the NeoLink box change scenes from their own threads
+            {
+                Targets(address, mode).ForEach(change);
+                SaveDevices();
+            }
+        }
+
         /// <summary>Each target light stores its current output as the scene.</summary>
         public void StoreScene(uint address, uint groupId, byte sceneId, DestinationMode mode)
-            => Targets(address, mode).ForEach(d => d.Scenes[Key(groupId, sceneId)] = d.State);
+            => ChangeScenes(address, mode, d => d.Scenes[Key(groupId, sceneId)] = d.State);
 
         /// <summary>Each target light that holds the scene takes its output.</summary>
         public void RecallScene(uint address, uint groupId, byte sceneId, DestinationMode mode)
@@ -228,18 +238,18 @@ namespace PILEDControl
 
         /// <summary>Each target light forgets the scene.</summary>
         public void RemoveScene(uint address, uint groupId, byte sceneId, DestinationMode mode)
-            => Targets(address, mode).ForEach(d => d.Scenes.Remove(Key(groupId, sceneId)));
+            => ChangeScenes(address, mode, d => d.Scenes.Remove(Key(groupId, sceneId)));
 
         /// <summary>Each target light forgets every scene of the group id.</summary>
         public void RemoveAllScenes(uint address, uint groupId, DestinationMode mode)
-            => Targets(address, mode).ForEach(d => d.Scenes.Keys.Where(k => k >> 8 == groupId).ToList().ForEach(k => d.Scenes.Remove(k)));
+            => ChangeScenes(address, mode, d => d.Scenes.Keys.Where(k => k >> 8 == groupId).ToList().ForEach(k => d.Scenes.Remove(k)));
 
         /// <summary>Each target light stores the given output as the scene.</summary>
         public void AddScene(uint address, uint groupId, byte sceneId, DT8LampState state, DestinationMode mode)
         {
             if (state.state == ColorStatus.CCT && state.Mirek > 0)
                 state.CCT = (int)Math.Round(1e6 / state.Mirek);
-            Targets(address, mode).ForEach(d => d.Scenes[Key(groupId, sceneId)] = state);
+            ChangeScenes(address, mode, d => d.Scenes[Key(groupId, sceneId)] = state);
         }
 
         /// <summary>The scene as the first target light holding it stores it; state UnDef when none does.</summary>

@@ -109,13 +109,16 @@ namespace AForge.Video
                 var settings = Evvarix.Helpers.Settings.GetInstance();
                 string image = settings.Read<string>("Camera", "Image", "");
                 rate = Math.Max(1, settings.Read<int>("Camera", "FrameRate", 10));
-                if (image.Length > 0)
-                    frame = new Bitmap(image);
-                else
+                // A camera delivers 24-bit RGB at 96 dpi, so a picture file is redrawn into such a frame.
+                using (Image picture = image.Length > 0 ? Image.FromFile(image) : null)
                 {
-                    frame = new Bitmap(Math.Max(1, settings.Read<int>("Camera", "Width", 640)), Math.Max(1, settings.Read<int>("Camera", "Height", 480)), PixelFormat.Format24bppRgb);
+                    frame = new Bitmap(picture?.Width ?? Math.Max(1, settings.Read<int>("Camera", "Width", 640)), picture?.Height ?? Math.Max(1, settings.Read<int>("Camera", "Height", 480)), PixelFormat.Format24bppRgb);
+                    frame.SetResolution(96, 96);
                     using (Graphics g = Graphics.FromImage(frame))
-                        g.Clear(ColorTranslator.FromHtml(settings.Read<string>("Camera", "Color", "Gray")));
+                        if (picture != null)
+                            g.DrawImage(picture, 0, 0, picture.Width, picture.Height);
+                        else
+                            g.Clear(ColorTranslator.FromHtml(settings.Read<string>("Camera", "Color", "Gray")));
                 }
             }
             catch (Exception ex)

@@ -14,6 +14,9 @@ using PILEDControl;
 using Ubisys;
 using Xunit;
 
+// the gateways save their light table whenever stored scenes change and read it at Connect: one box at a time starts fresh
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NeoLinkBox.Tests
 {
     /// <summary>
@@ -51,6 +54,8 @@ namespace NeoLinkBox.Tests
         {
             _app = BindInNamespace(Port);
             Gw = dali ? new LTLunatone() : new LTUbisys();
+            foreach (string table in Directory.GetFiles(Folder, "*.json"))
+                File.Delete(table);
             Gw.Initialize("");
             Gw.Connect();
             Gw.PermitJoin(true);

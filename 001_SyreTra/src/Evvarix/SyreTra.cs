@@ -919,7 +919,7 @@ namespace Evvarix
                         else
                             grps.Add(id + CCT_STEP);
                     }
-                    this.SendValue(new float[] { NewCCT }, grps, PILEDMode.TemperatureQuick, 11, true);
+                    this.SendValue(new float[] { NewCCT }, groupids, PILEDMode.TemperatureQuick, 11, true);
                 }
                 else
                 {
