@@ -118,6 +118,7 @@ namespace NeoLinkBox
 				// stop if already done
 				if (_isRunning)
 					return;
+				_done = false;
 
 				_log.Debug(String.Format("NeoLinkBoxServer starting..."));
 
@@ -155,10 +156,11 @@ namespace NeoLinkBox
 		/// </summary>
 		private async void Listen()
 		{
-			using (_listener = new UdpClient(_listenPort))
+			using (_listener = new UdpClient())
 			{
 				try
 				{
+					_listener.Client.Bind(new IPEndPoint(IPAddress.Any, _listenPort));
 					_log.Info("UDPServer started Port=" + _listenPort);
 
 					while (!_done)
@@ -376,7 +378,7 @@ namespace NeoLinkBox
 			{
 				if (ccd.Value is IIdentify)
 				{
-					(ccd.Value as IIdentify).Identify((uint)frame.shortAddress, (int)time, DestinationMode.DEVICE);
+					(ccd.Value as IIdentify).Identify((uint)frame.shortAddress, (int)time, frame.mode);
 				}
 			}
 		}
@@ -467,7 +469,7 @@ namespace NeoLinkBox
 			{
 				if ((_ccd as ColorControlDeviceGroups).Devices.ContainsKey(frame.shortAddress))
 				{
-					frame.nl.data[2] = (byte)(_ccd as PILEDControl.ColorControlDeviceGroups).Devices[frame.shortAddress].Name.Length;
+					frame.nl.data[2] = (byte)Math.Min((_ccd as PILEDControl.ColorControlDeviceGroups).Devices[frame.shortAddress].Name.Length, 22);
 					byte[] name = Encoding.ASCII.GetBytes((_ccd as PILEDControl.ColorControlDeviceGroups).Devices[frame.shortAddress].Name);
 					for (int i = 0; i < name.Length && i < 22; i++)
 						frame.nl.data[2 + i + 1] = name[i];
@@ -666,7 +668,7 @@ namespace NeoLinkBox
 			{
 				if ((_ccd as ColorControlDeviceGroups).Devices.ContainsKey(frame.shortAddress))
 				{
-					frame.nl.data[2] = (byte)(_ccd as PILEDControl.ColorControlDeviceGroups).Devices[frame.shortAddress].Name.Length;
+					frame.nl.data[2] = (byte)Math.Min((_ccd as PILEDControl.ColorControlDeviceGroups).Devices[frame.shortAddress].Name.Length, 22);
 					byte[] name = Encoding.ASCII.GetBytes((_ccd as PILEDControl.ColorControlDeviceGroups).Devices[frame.shortAddress].Name);
 					for (int i = 0; i < name.Length && i < 22; i++)
 						frame.nl.data[2 + i + 1] = name[i];
@@ -750,7 +752,7 @@ namespace NeoLinkBox
 					// wait, the lighting device will answer individually 
 					System.Threading.Thread.Sleep(500);
 					if (ccd.Groups.Count > 0)
-						res = !ccd.Groups.First().Value.Devices.Contains((ushort)frame.shortAddress);
+						res = !ccd.Groups.Values.SelectMany(g => g.Devices).Contains((ushort)frame.shortAddress);
 
 					break;
 
@@ -960,6 +962,7 @@ namespace NeoLinkBox
 				// who will be announced about Permission joinrequest ?
 				if (_clients.Count == 1 && ccd is ColorControlDeviceGroups)
 				{
+					(_ccd as ColorControlDeviceGroups).OnPermitJoin -= PermitJoin;
 					(_ccd as ColorControlDeviceGroups).OnPermitJoin += PermitJoin;
 				}
 			}
@@ -973,6 +976,8 @@ namespace NeoLinkBox
 			if (res)
 			{
 				_clients.Remove(ccd.DeviceInfo.deviceType);
+				if (ccd2 is ColorControlDeviceGroups)
+					(ccd2 as ColorControlDeviceGroups).OnPermitJoin -= PermitJoin;
 			}
 
 			return res;

@@ -1,5 +1,8 @@
 using System.Linq;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Evvarix.Helpers;
 using PILEDControl;
 using Xunit;
@@ -245,6 +248,37 @@ namespace NeoLinkBox.Tests
             box.SendRaw(datagram);
             Assert.Empty(box.Replies());
             Assert.All(box.Gw.Devices.Keys, a => Assert.Equal(254, box.State(a).Level));
+        }
+    }
+
+    /// <summary>The box's start: it listens again after a stop, and after a start whose port was taken.</summary>
+    public class StartTests
+    {
+        static void StartAgain(Box box)
+        {
+            Thread.Sleep(500);   // the listener ends on its own thread
+            box.Server.Start();
+            Box.Until(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(ep => ep.Port == box.Port), "server listens");
+            box.Server.AddObserver(box.Gw);   // Start forgets the gateways, as at the first start
+        }
+
+        [Fact]
+        public void Start_AfterAStopOrATakenPort_AnswersAgain()
+        {
+            using var box = new Box();
+            box.Server.Stop();
+            StartAgain(box);
+            Assert.Equal(7, box.Ask(NeoLinkMode_Network_Status, 0, 0)[1]);
+
+            box.Server.Stop();
+            Thread.Sleep(500);
+            using (new UdpClient(box.Port))
+            {
+                box.Server.Start();   // the port is taken: the start fails, the process goes on
+                Thread.Sleep(500);
+            }
+            StartAgain(box);
+            Assert.Equal(7, box.Ask(NeoLinkMode_Network_Status, 0, 0)[1]);
         }
     }
 }
