@@ -60,9 +60,11 @@ namespace SyreTra
             Name = _name;
             Ip = _ip;
             SnapshotUrl = new string[2];
-            JpegStreamUrl = "http://" + Ip.ToString() + "/cgi-bin/hi3510/mjpegstream.cgi?-chn=11&-usr=admin&-pwd=YOUR_PASSWORD";
-            SnapshotUrl[0] = "http://" + Ip.ToString() + "/tmpfs/snap.jpg?usr=admin&pwd=YOUR_PASSWORD";
-            SnapshotUrl[1] = "http://" + Ip.ToString() + "/tmpfs/auto.jpg?usr=admin&pwd=YOUR_PASSWORD";
+            string usr = Uri.EscapeDataString(Evvarix.Helpers.Settings.GetInstance().Read<string>("Camera", "Login", "admin"));
+            string pwd = Uri.EscapeDataString(Evvarix.Helpers.Settings.GetInstance().Read<string>("Camera", "Password", "YOUR_PASSWORD"));
+            JpegStreamUrl = "http://" + Ip.ToString() + "/cgi-bin/hi3510/mjpegstream.cgi?-chn=11&-usr=" + usr + "&-pwd=" + pwd;
+            SnapshotUrl[0] = "http://" + Ip.ToString() + "/tmpfs/snap.jpg?usr=" + usr + "&pwd=" + pwd;
+            SnapshotUrl[1] = "http://" + Ip.ToString() + "/tmpfs/auto.jpg?usr=" + usr + "&pwd=" + pwd;
         }
 
         public VideoDeviceData(int _id, string _name, Uri _snapshoturl)
@@ -73,7 +75,9 @@ namespace SyreTra
             Ip = Dns.GetHostAddresses(_snapshoturl.Host)[0];
             SnapshotUrl = new string[1];
             SnapshotUrl[0] = _snapshoturl.ToString();
-            JpegStreamUrl = "http://" + Ip.ToString() + "/cgi-bin/hi3510/mjpegstream.cgi?-chn=11&-usr=admin&-pwd=YOUR_PASSWORD";
+            string usr = Uri.EscapeDataString(Evvarix.Helpers.Settings.GetInstance().Read<string>("Camera", "Login", "admin"));
+            string pwd = Uri.EscapeDataString(Evvarix.Helpers.Settings.GetInstance().Read<string>("Camera", "Password", "YOUR_PASSWORD"));
+            JpegStreamUrl = "http://" + Ip.ToString() + "/cgi-bin/hi3510/mjpegstream.cgi?-chn=11&-usr=" + usr + "&-pwd=" + pwd;
         }
     }
 
@@ -228,7 +232,7 @@ namespace SyreTra
 
             if (_videoSource != null && _videoSource.IsRunning)
             {
-                _videoSource.SignalToStop();
+                Disconnect();
                 return;
             }
             if (_videoSource == null)
@@ -242,14 +246,14 @@ namespace SyreTra
                 else if (_devices[id].Type == VideoDeviceType.MJPEG)
                 {
                     _videoSource = new MJPEGStream(_devices[id].JpegStreamUrl);
-                    (_videoSource as MJPEGStream).Login = "admin";
-                    (_videoSource as MJPEGStream).Password = "YOUR_PASSWORD";
+                    (_videoSource as MJPEGStream).Login = Evvarix.Helpers.Settings.GetInstance().Read<string>("Camera", "Login", "admin");
+                    (_videoSource as MJPEGStream).Password = Evvarix.Helpers.Settings.GetInstance().Read<string>("Camera", "Password", "YOUR_PASSWORD");
                 }
                 else if (_devices[id].Type == VideoDeviceType.JPEG)
                 {
                     _videoSource = new JPEGStream(_devices[id].Ip.ToString());
-                    (_videoSource as JPEGStream).Login = "admin";
-                    (_videoSource as JPEGStream).Password = "YOUR_PASSWORD";
+                    (_videoSource as JPEGStream).Login = Evvarix.Helpers.Settings.GetInstance().Read<string>("Camera", "Login", "admin");
+                    (_videoSource as JPEGStream).Password = Evvarix.Helpers.Settings.GetInstance().Read<string>("Camera", "Password", "YOUR_PASSWORD");
                 }
                 if (_videoSource != null)
                 {
@@ -314,12 +318,14 @@ namespace SyreTra
                 var enc = new BmpBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bi));
                 enc.Save(outStream);
-                return new System.Drawing.Bitmap(new System.Drawing.Bitmap(outStream));
+                using (var bmp = new System.Drawing.Bitmap(outStream))
+                    return new System.Drawing.Bitmap(bmp);
             }
         }
 
         public static System.Drawing.Bitmap BitmapSourceToBitmap(BitmapSource srs)
         {
+            srs = new FormatConvertedBitmap(srs, System.Windows.Media.PixelFormats.Bgra32, null, 0);
             int width = srs.PixelWidth;
             int height = srs.PixelHeight;
             int stride = width * ((srs.Format.BitsPerPixel + 7) / 8);
@@ -329,7 +335,7 @@ namespace SyreTra
             {
                 ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(height * stride);
                 srs.CopyPixels(new System.Windows.Int32Rect(0, 0, width, height), ptr, height * stride, stride);
-                using (var btm = new System.Drawing.Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format1bppIndexed, ptr))
+                using (var btm = new System.Drawing.Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format32bppArgb, ptr))
                 {
                     // Clone the bitmap so that we can dispose it and
                     // release the unmanaged memory at ptr
@@ -347,7 +353,9 @@ namespace SyreTra
         {
             try
             {
-                BitmapImage bitmapImage = Bitmap2BitmapImage((System.Drawing.Bitmap)eventArgs.Frame.Clone());
+                BitmapImage bitmapImage;
+                using (var frame = (System.Drawing.Bitmap)eventArgs.Frame.Clone())
+                    bitmapImage = Bitmap2BitmapImage(frame);
                 if (_doCapture)
                 {
                     CapturedBitmapImage = bitmapImage;
@@ -374,7 +382,8 @@ namespace SyreTra
         }
         private void SnapshotFrame(object sender, NewFrameEventArgs eventArgs)
         {
-            CapturedBitmapImage = Bitmap2BitmapImage((System.Drawing.Bitmap)eventArgs.Frame.Clone());
+            using (var frame = (System.Drawing.Bitmap)eventArgs.Frame.Clone())
+                CapturedBitmapImage = Bitmap2BitmapImage(frame);
             _doCapture = false;
 
             if (OnNewSnapshot != null)

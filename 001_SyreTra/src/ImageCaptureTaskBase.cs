@@ -296,12 +296,15 @@ namespace SyreTra
             else if (CameraType == CameraType.USB)
             {
                 // NewFrame clears _doCapture once it has stored a frame, so this loop blocks until
-                // one frame arrives. If the camera never delivers a frame, it waits forever.
+                // one frame arrives or the camera stops; a camera that stopped without a frame
+                // fails the run.
                 _doCapture = true;
-                while (_doCapture)
+                while (_doCapture && _videoSource != null && _videoSource.IsRunning)
                 {
                     Thread.Sleep(20);
                 }
+                if (_doCapture)
+                    throw new InvalidOperationException("USB camera delivered no image");
             }
 
 
@@ -345,7 +348,11 @@ namespace SyreTra
             }
 
             if (CameraType == CameraType.USB)
+            {
                 Connect(_monikerString);
+                if (_videoSource == null || !_videoSource.IsRunning)
+                    throw new InvalidOperationException("USB camera could not be opened");
+            }
             if (OnBeforeRun != null)
                 OnBeforeRun(this);
         }
@@ -417,6 +424,7 @@ namespace SyreTra
             bool returnvalue = false;
             if (bmp != null && data != null)
             {
+                if (_lastImage != null) _lastImage.Dispose();
                 _lastImage = ImageCaptureDevices.BitmapImage2Bitmape(bmp);
 
                 returnvalue = CalcCCT(data, ref rgb, ref cctduv, ref cie);
@@ -467,11 +475,11 @@ namespace SyreTra
             {
                 x = _lastImage.Width / 2;
                 if(data.Rect.X >= 0)
-                    if(data.Rect.X <= _lastImage.Width)
+                    if(data.Rect.X < _lastImage.Width)
                         x = data.Rect.X;
                 y = _lastImage.Height / 2;
                 if (data.Rect.Y >= 0)
-                 if(data.Rect.Y <= _lastImage.Height)
+                 if(data.Rect.Y < _lastImage.Height)
                         y = data.Rect.Y;
 
                 
@@ -514,7 +522,7 @@ namespace SyreTra
                     {
                         x = data.Rect.X + rad + (int)(rad * System.Math.Cos(deg * System.Math.PI / 180));
                         y = data.Rect.Y + rad + (int)(rad * System.Math.Sin(deg * System.Math.PI / 180));
-                        if (x >= 0 && x <= _lastImage.Width && y >= 0 && y <= _lastImage.Height)
+                        if (x >= 0 && x < _lastImage.Width && y >= 0 && y < _lastImage.Height)
                         {
                             var color = _lastImage.GetPixel(x, y);
                             r += color.R;
@@ -585,11 +593,11 @@ namespace SyreTra
             {
                 actualX = _lastImage.Width / 2;
                 if (data.Rect.X >= 0)
-                    if (data.Rect.X <= _lastImage.Width)
+                    if (data.Rect.X < _lastImage.Width)
                         actualX = data.Rect.X;
                 actualY = _lastImage.Height / 2;
                 if (data.Rect.Y >= 0)
-                    if (data.Rect.Y <= _lastImage.Height)
+                    if (data.Rect.Y < _lastImage.Height)
                         actualY = data.Rect.Y;
 
 
@@ -818,7 +826,9 @@ namespace SyreTra
 
                     if (NewVideoFrame != null)
                     {
-                        var bm = ImageCaptureDevices.Bitmap2BitmapImage((Bitmap)eventArgs.Frame.Clone());
+                        BitmapImage bm;
+                        using (var frame = (Bitmap)eventArgs.Frame.Clone())
+                            bm = ImageCaptureDevices.Bitmap2BitmapImage(frame);
                         // The preview gets its own clone and is raised asynchronously, so the
                         // capture thread is not blocked.
                         NewVideoFrame.BeginInvoke(this, bm, null, null); 
@@ -837,13 +847,13 @@ namespace SyreTra
         {
             try
             {
-                // If a source is already running, this call only asks it to stop and returns
+                // If a source is already running, this call only stops and releases it and returns
                 // without starting a new one; a second Connect is needed to start again.
                 if (_videoSource != null)
                 {
                     if (_videoSource.IsRunning)
                     {
-                        _videoSource.SignalToStop();
+                        Disconnect();
                         return;
                     }
                 }
@@ -861,16 +871,16 @@ namespace SyreTra
                         {
                             _videoSource = new MJPEGStream(_videodevicedata.JpegStreamUrl);
 
-                            (_videoSource as MJPEGStream).Login = "admin";
-                            (_videoSource as MJPEGStream).Password = "<password>";
+                            (_videoSource as MJPEGStream).Login = Settings.GetInstance().Read<string>("Camera", "Login", "admin");
+                            (_videoSource as MJPEGStream).Password = Settings.GetInstance().Read<string>("Camera", "Password", "<password>");
                         }
                         else if (_videodevicedata.Type == VideoDeviceType.JPEG)
                         {
                             
                             // JPEGStream is given the device Ip as text, not a snapshot URL.
                             _videoSource = new JPEGStream(_videodevicedata.Ip.ToString());
-                            (_videoSource as JPEGStream).Login = "admin";
-                            (_videoSource as JPEGStream).Password = "<password>";
+                            (_videoSource as JPEGStream).Login = Settings.GetInstance().Read<string>("Camera", "Login", "admin");
+                            (_videoSource as JPEGStream).Password = Settings.GetInstance().Read<string>("Camera", "Password", "<password>");
                         }
                     }
 

@@ -219,8 +219,8 @@ namespace SyreTra
                 return;
             }
             _lbl = new TextBlock();
-            // Only the four known algorithms create a shape; any other value leaves the previous
-            // shape, or null on the first draw, in place.
+            // The four known algorithms create their own shape; any other value is drawn as a
+            // rectangle.
             if (Algorithm == CaptureAlgorithm.RECT)
                 _shape = new System.Windows.Shapes.Rectangle();
             else if (Algorithm == CaptureAlgorithm.CIRCLE)
@@ -229,6 +229,8 @@ namespace SyreTra
                 _shape = new Ellipse();
             else if (Algorithm == CaptureAlgorithm.ELLIPSE)
                 _shape = new System.Windows.Shapes.Ellipse();
+            else
+                _shape = new System.Windows.Shapes.Rectangle();
             // Tag points back to this group so mouse handlers on the canvas can find the data
             // object behind a shape or label.
             _shape.Tag = this;

@@ -134,9 +134,8 @@ namespace SyreTra.UserControls
         }
         /// <summary>
         /// Chooses the device the task already names. A non-empty Url takes precedence, and the USB
-        /// moniker is tried only when Url is empty. An IP matches if its text appears anywhere in
-        /// the Url, and the first match wins. If nothing matches, the current selection is left
-        /// unchanged.
+        /// moniker is tried only when Url is empty. An IP matches if it is the Url's host, and the
+        /// first match wins. If nothing matches, the current selection is left unchanged.
         /// </summary>
         private void SetVideoDevice()
         {
@@ -146,7 +145,7 @@ namespace SyreTra.UserControls
                 if (_task.ImagetaskData.Url != null && _task.ImagetaskData.Url.Length > 0)
                 {
                     var devs = ImageCaptureDevices.Devices.Where(d =>
-                         d.Value.Ip != null && _task.ImagetaskData.Url.Contains(d.Value.Ip.ToString()));
+                         d.Value.Ip != null && Uri.TryCreate(_task.ImagetaskData.Url, UriKind.Absolute, out Uri u) && u.Host == d.Value.Ip.ToString());
                     if (devs != null && devs.Count() > 0)
                     {
                         CurrentVideoDevice = devs.First().Value;
