@@ -649,9 +649,7 @@ namespace SyreTra
             {
                 return new RelayCommand(() =>
                 {
-                    // The field is incremented before ChangeStep validates it. On the last step it
-                    // becomes 5, and ChangeStep then ignores it without raising SelectedStepIndex.
-                    ChangeStep(++_selectedStepIndex);
+                    ChangeStep(_selectedStepIndex + 1);
                 });
             }
         }

@@ -35,8 +35,7 @@ namespace SyreTra
         }
 
         /// <summary>
-        /// Runs once the window handle exists and before first render, so layout values are ready
-        /// for sizing.
+        /// Runs once the window handle exists and before the first layout pass and render.
         /// </summary>
         private void Window_SourceInitialized(object sender, EventArgs e)
         {
@@ -51,9 +50,9 @@ namespace SyreTra
         /// </summary>
         public void SetWindowSizeAndPos()
         {
-            // Reads ActualWidth, which is zero until the list has been measured, so calling this
-            // before layout gives a too narrow window.
-            dc.ListboxWidth = (int)lbSteps.ActualWidth + 20;
+            // The list is measured here, since ActualWidth stays zero until the first layout pass.
+            lbSteps.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            dc.ListboxWidth = (int)lbSteps.DesiredSize.Width + 20;
             this.Width = dc.ListboxWidth + dc.GroupboxWidth + 40;
             this.Top = SystemParameters.WorkArea.Height - this.Height - 10;
             this.Left = SystemParameters.WorkArea.Width - this.Width;

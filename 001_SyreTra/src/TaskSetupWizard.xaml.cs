@@ -47,7 +47,9 @@ namespace SyreTra
         /// </summary>
         public void SetWindowSizeAndPos()
         {
-            dc.ListboxWidth =(int) lbSteps.ActualWidth+20;
+            // The list is measured here, since ActualWidth stays zero until the first layout pass.
+            lbSteps.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+            dc.ListboxWidth =(int) lbSteps.DesiredSize.Width+20;
             this.Width = dc.ListboxWidth + dc.GroupboxWidth + 40;
             this.Top = SystemParameters.WorkArea.Height - this.Height - 10;
             this.Left = SystemParameters.WorkArea.Width - this.Width;

@@ -338,10 +338,7 @@ namespace SyreTra
             {
                 return new MvvmFoundation.Wpf.RelayCommand(() =>
                 {
-                    // The pre-increment changes the field before ChangeStep validates the index,
-                    // so pressing Next on the last step leaves the index at 5 while the view still
-                    // shows step 5.
-                    this.ChangeStep(++this._selectedStepIndex);
+                    this.ChangeStep(this._selectedStepIndex + 1);
                 });
             }
         }
@@ -351,7 +348,7 @@ namespace SyreTra
             {
                 return new MvvmFoundation.Wpf.RelayCommand(() =>
                 {
-                    this.ChangeStep(++this._selectedStepIndex);
+                    this.ChangeStep(this._selectedStepIndex + 1);
                 });
             }
         }

@@ -61,12 +61,11 @@ namespace SyreTra
         {
             try
             {
-                // Values above 1 get "0," put in front, so typing 312 becomes "0,312". That reads
-                // back as 0.312 only where the current culture uses a comma as its decimal
-                // separator.
+                // Values above 1 get "0" and the culture's decimal separator put in front of the
+                // digits, after any minus sign, so typing 312 becomes 0.312 and -312 becomes -0.312.
                 if (Math.Abs(float.Parse((sender as TextBox).Text)) > 1)
                 {
-                    (sender as TextBox).Text = "0," + (sender as TextBox).Text;
+                    (sender as TextBox).Text = (sender as TextBox).Text.Insert((sender as TextBox).Text.StartsWith("-") ? 1 : 0, "0" + System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator);
                 }
                 // Both boxes are parsed whichever one lost focus. An empty or unparsable partner
                 // box throws, and the message box shows the error.

@@ -23,7 +23,7 @@ namespace SyreTra.UserControls
         /// window opened without setup is view-only.
         /// </summary>
         private bool _allowSetup;
-        private Point _startPoint;
+        private Point _startPoint = new Point(-1, -1);
         private Shape _selectedArea;
         private bool _isAreaSelected;
         private CaptureAlgorithm _alg;
@@ -202,6 +202,12 @@ namespace SyreTra.UserControls
                         _isAreaSelected = false;
                         _startPoint = new System.Windows.Point(-1, -1);
                     }
+                    // a press that drew nothing. release mouse capture and reset start pos too
+                    else
+                    {
+                        this.ReleaseMouseCapture();
+                        _startPoint = new System.Windows.Point(-1, -1);
+                    }
                 }
                 else if (e.ChangedButton == MouseButton.Right)
                 {
@@ -212,7 +218,7 @@ namespace SyreTra.UserControls
             finally
             {
                 // set cursor back to normal
-                Mouse.OverrideCursor = Cursors.Arrow;
+                Mouse.OverrideCursor = null;
             }
         }
 
@@ -292,11 +298,12 @@ namespace SyreTra.UserControls
             }
             if ( e.Key == Key.Delete)
             {
-                // The preview fields are cleared too, so a later mouse up does not add a deleted
-                // preview again.
+                // The preview fields and the drag are cleared too, so a later mouse up does not add
+                // a deleted preview again or drop the deleted group.
                 vm.RemoveCurrentGroup();
                 _selectedArea = null;
                 _isAreaSelected = false;
+                dragStart = null;
             }
         }
 
@@ -324,10 +331,10 @@ namespace SyreTra.UserControls
         public Action CloseAction { get; set; }
 
         /// <summary>
-        /// Shared by all preview windows: the last window opened decides whether closing any window
-        /// disconnects its camera.
+        /// The tasks whose camera was connected for their preview window; closing that window
+        /// disconnects it.
         /// </summary>
-        public static bool wasRunning = false;
+        public static HashSet<TaskBase> connectedTasks = new HashSet<TaskBase>();
 
         public static void ShowImagePreviewWindow(TaskBase ta, bool allowEdit)
         {
@@ -339,13 +346,9 @@ namespace SyreTra.UserControls
                 // then owns the disconnect.
                 if (t.VideoSource == null || !t.VideoSource.IsRunning)
                 {
-                    wasRunning = false;
+                    connectedTasks.Add(t);
                     t.Connect(t.USBMonikerString);
                     
-                }
-                else
-                {
-                    wasRunning = true;
                 }
 
                 ImagePreview ip = FindImagePreviewWindow(t);
@@ -369,7 +372,7 @@ namespace SyreTra.UserControls
             {
 
                 // only disconnect the camera if it was connected for the window. Otherwise its owner must close the camera itself
-                if (!wasRunning)
+                if (connectedTasks.Remove(((sender as ImagePreview).DataContext as ImagePreviewViewModel).Task))
                 {
                     (((sender as ImagePreview).DataContext as ImagePreviewViewModel).Task as ImageCaptureTaskBase).Disconnect();
                 }

@@ -33,8 +33,8 @@ namespace SyreTra.UserControls
         public ImageCaptureGroupData CurrentImageCaptureGroup
         {
             get => _currentImageCaptureGroup;
-            // Null is ignored, so once a group has been selected there is always a current group,
-            // even after it has been deleted.
+            // Null is ignored, so once a group has been selected there is a current group until
+            // it is deleted.
             set
             {
                 if (value != null)
@@ -251,12 +251,14 @@ namespace SyreTra.UserControls
 
         public void RemoveCurrentGroup()
         {
-            // The group is taken off the canvas and out of the task data; the current selection
-            // stays pointed at it.
+            // The group is taken off the canvas and out of the task data, and the current
+            // selection is cleared.
             if (_currentImageCaptureGroup != null)
             {
                 _currentImageCaptureGroup.Remove(_canvas);
                 _task.ImagetaskData.GroupData.Remove(_currentImageCaptureGroup);
+                _currentImageCaptureGroup.MouseEnter -= this.OnMouseEnter;
+                _currentImageCaptureGroup = null;
             }
         }
 

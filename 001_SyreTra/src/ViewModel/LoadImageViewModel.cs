@@ -210,10 +210,10 @@ namespace SyreTra.ViewModel {
         public Evvarix.SyreTra syreTra { 
             get { return this._syreTra; } 
             set { 
-                if(value == null)
+                if(this._syreTra != null)
                 {
-                    // On reset to null, the handler is detached from the old client before the
-                    // reference is dropped. If the client was never set, this dereferences null.
+                    // The handler is detached from the old client before the reference is
+                    // replaced or dropped.
                     this._syreTra.PropertyChanged -= new PropertyChangedEventHandler(this.PropertyChangedHandler);
                 }
                 this._syreTra = value;

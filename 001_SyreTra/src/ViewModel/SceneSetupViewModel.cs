@@ -314,10 +314,10 @@ namespace SyreTra.ViewModel {
                 this._sceneSetting.y = (int)(this._xy[1] * 65535);
                 this.RaisePropertyChanged("Y");
                 Evvarix.Helpers.CCTDuv cctDuv = Evvarix.Helpers.Photometric.xy2CCTDuv(new Evvarix.Helpers.CIECoords(this._xy[0], this._xy[1]), Evvarix.Helpers.Observer.e2Function, false);
-                // A CCT is kept only when the point lies within 1e-3 below the Planckian locus, or
-                // anywhere above it, since duv is signed. Otherwise CCT shows 0. The CCT setter is
-                // bypassed here, so Mirek is not updated.
-                if (cctDuv.duv < 1e-3)
+                // A CCT is kept only when the point lies within 1e-3 of the Planckian locus, on
+                // either side. Otherwise CCT shows 0. The CCT setter is bypassed here, so Mirek is
+                // not updated.
+                if (Math.Abs(cctDuv.duv) < 1e-3)
                 {
                     this._cct = (int)cctDuv.CCT;
                 }
