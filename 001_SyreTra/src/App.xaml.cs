@@ -56,6 +56,7 @@ namespace SyreTra
             {
                 Thread.Sleep(5000);
                 Application.Current.Shutdown();
+                return;
             }
             
             // Runs after CreateNotifyIcon because the link box is wired to the view model's
@@ -268,6 +269,7 @@ namespace SyreTra
                 if (item.Name == name)
                     fontOk = true;
             }
+            g.Dispose();
             return fontOk;
         }
 
@@ -398,18 +400,18 @@ namespace SyreTra
 
                 // A restart is triggered only by a device whose name contains the gateway text or
                 // whose ClassGuid matches this value.
-                if (co.Properties["Name"].Value.ToString().Contains("ubisys USB/ZigBee Gateway"))
+                if (Convert.ToString(co.Properties["Name"].Value).Contains("ubisys USB/ZigBee Gateway"))
                 {
                     RestartApp();
                 }
-                else if (co.Properties["ClassGuid"].Value.ToString().Contains("{745a17a0-74d3-11d0-b6fe-00a0c90f57da}"))
+                else if (Convert.ToString(co.Properties["ClassGuid"].Value).Contains("{745a17a0-74d3-11d0-b6fe-00a0c90f57da}"))
                 {
                     RestartApp();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                _log.Error(ex.Message);
             }
 
             if (!SyreTra.Properties.Settings.Default.IsRestarting)

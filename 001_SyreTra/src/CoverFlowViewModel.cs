@@ -353,8 +353,8 @@ namespace SyreTra
 
         /// <summary>
         /// The index argument is not used. Call acts on the object behind the current cover. Any
-        /// exception is swallowed. Because the button visibility is changed after the call, a
-        /// failed call leaves the buttons as they were.
+        /// exception is shown through ErrorText. Because the button visibility is changed after the
+        /// call, a failed call leaves the buttons as they were.
         /// </summary>
         public void Call(int index)
         {
@@ -402,9 +402,9 @@ namespace SyreTra
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                _p.ErrorText = ex.Message;
             }
         }
 

@@ -39,9 +39,13 @@ namespace SyreTra
     public static GoogleGeoCodeResponse Address(string Address)
     {
       // Create Request URL
-      string url = $"http://maps.google.com/maps/api/geocode/json?address={Address.Replace(" ", "+")}&sensor=false";
+      string url = $"http://maps.google.com/maps/api/geocode/json?address={WebUtility.UrlEncode(Address)}&sensor=false";
       // Download Json
-      string jsonResult = new WebClient().DownloadString(url);
+      string jsonResult;
+      using (WebClient client = new WebClient())
+      {
+        jsonResult = client.DownloadString(url);
+      }
       // Convert Json to class
       var ser = new JavaScriptSerializer();
       return ser.Deserialize<GoogleGeoCodeResponse>(jsonResult);

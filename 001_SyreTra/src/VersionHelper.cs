@@ -194,7 +194,7 @@ namespace SyreTra
         }
         return retvalue;
       }
-      catch (FormatException)
+      catch (TargetInvocationException)
       {
         return defaultValue;
       }
@@ -272,7 +272,7 @@ namespace SyreTra
     {
       Uri result;
       return Uri.TryCreate(source, UriKind.Absolute, out result)
-        && result.Scheme == Uri.UriSchemeHttp;
+        && (result.Scheme == Uri.UriSchemeHttp || result.Scheme == Uri.UriSchemeHttps);
     }
   }
 }

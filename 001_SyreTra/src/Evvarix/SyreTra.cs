@@ -1738,19 +1738,19 @@ namespace Evvarix
         {
             if (wAddress != 0x0001)
             {
-                RaisePropertyChanged("LightsChanged");
+                LightsChanged = true;
             }
         }
 
         // Gets the information for a new device when the "announce" processing is done.
         void DeviceAnnounced(ushort wAddress, DeviceData data, int cnt)
         {
-            RaisePropertyChanged("LightsChanged");
+            LightsChanged = true;
         }
 
         void DeviceLeave(ushort wAddress, DeviceData data, int cnt)
         {
-            RaisePropertyChanged("LightsChanged");
+            LightsChanged = true;
         }
         #endregion
 
