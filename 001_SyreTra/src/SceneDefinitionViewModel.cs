@@ -543,6 +543,11 @@ namespace SyreTra
                 _copyItem = _currentSetting;
             }
         }
+        /// <summary>
+        /// Adds a copy of the copied item, as a copy drop does: a setting to the selected scene or
+        /// the selected setting's scene, a scene to the selected sequence, the selected scene's list
+        /// or the scenes root, a sequence beside the selected sequence or under the sequences root.
+        /// </summary>
         private void PasteItem()
         {
             if (_copyItem == null)
@@ -550,19 +555,30 @@ namespace SyreTra
                 return;
             }
 
-            if (_currentSequence != null)
+            string root = _tvItemSelected != null ? _tvItemSelected.Tag.ToString() : null;
+            if (_copyItem is SceneSettings)
             {
-                _copyItem = _currentSequence;
-                return;
+                Scene scene = _currentScene ?? (_currentSetting != null ? _currentSetting.Parent : null);
+                if (scene != null)
+                {
+                    scene.SettingsList.Add(new SceneSettings(_copyItem as SceneSettings) { Parent = scene });
+                }
             }
-            if (_currentScene != null)
+            else if (_copyItem is Scene)
             {
-                _copyItem = _currentScene;
-                return;
+                Scenes scenes = _currentSequence != null ? _currentSequence.Scenes : _currentScene != null ? _currentScene.ScenesParent : root == "0" ? _p.Player.Scenes : null;
+                if (scenes != null)
+                {
+                    scenes.Add(new Scene(_copyItem as Scene) { ScenesParent = scenes });
+                }
             }
-            if (_currentSetting != null)
+            else if (_copyItem is Sequence)
             {
-                _copyItem = _currentSetting;
+                Sequences sequences = _currentSequence != null ? _currentSequence.SequencesParent : root == "1" ? _p.Player.Sequences : null;
+                if (sequences != null)
+                {
+                    sequences.Add(new Sequence(_copyItem as Sequence) { SequencesParent = sequences });
+                }
             }
         }
         #endregion

@@ -132,21 +132,20 @@ namespace SyreTra.ViewModel
             InitSleepMode();
         }
 
-        public void ApplySettings()
+        public bool ApplySettings()
         {
             try
             {
                 // ApplySettings may be called from a worker thread. In that case it re-runs itself
-                // through the dispatcher and returns. Invoke blocks until the UI-thread run has
-                // finished, so callers see all settings written when this call returns.
+                // through the dispatcher and returns its result. Invoke blocks until the UI-thread
+                // run has finished, so callers see all settings written when this call returns.
                 if (!Application.Current.CheckAccess())
                 {
                     // invoke the UI thread
-                    Application.Current.Dispatcher.Invoke((Action)(() =>
+                    return Application.Current.Dispatcher.Invoke((Func<bool>)(() =>
                     {
-                        ApplySettings();
+                        return ApplySettings();
                     }));
-                    return;
                 }
 
                 /* Do some work that is already running in the UI thread. */
@@ -165,10 +164,12 @@ namespace SyreTra.ViewModel
                 ApplyUpdate();
                 ApplyBalloon();
                 ApplySleepMode();
+                return true;
             }
             catch (Exception e)
             {
                 MessageBox.Show(e.Message);
+                return false;
             }
         }
 
@@ -219,14 +220,17 @@ namespace SyreTra.ViewModel
 
         /// <summary>
         /// With saveSettings true the window is not closed here. Instead the settings are stored
-        /// and the user is offered a restart.
+        /// and the user is offered a restart, unless an Apply step failed.
         /// </summary>
         private void CloseWindow(bool saveSettings)
         {
             if (saveSettings)
             {
-                ApplySettings();
-                // NewConfiguration is cleared only after every Apply step has run. Flush then
+                if (!ApplySettings())
+                {
+                    return;
+                }
+                // NewConfiguration is cleared only after every Apply step has succeeded. Flush then
                 // persists everything written above in one go.
                 _ini.Write("SyreTra", "NewConfiguration", false);
                 _ini.Flush();
@@ -984,8 +988,7 @@ namespace SyreTra.ViewModel
             get { return _spheroName; }
             set
             {
-                // +++ dirty hack!!!! why is my string so longe?? weird... strip sphero xyz String
-                _spheroName = value.Substring(1, 10);
+                _spheroName = value;
                 RaisePropertyChanged("SpheroName");
             }
         }
@@ -1071,7 +1074,7 @@ namespace SyreTra.ViewModel
             _fontSize = _ini.Read("SyreTra", "FontSize", 14);
             String fontName = _ini.Read("SyreTra", "FontFamily", "Arial");
             // Matching is by exact family name. If the stored name is not installed, _font is not
-            // set here.
+            // set here, and ApplyFont keeps the stored name.
             foreach (FontFamily font in installedFonts.Families)
             {
                 if (font.Name == fontName)
@@ -1086,7 +1089,10 @@ namespace SyreTra.ViewModel
         {
             _ini.Write("SyreTra", "ContextMenuStaysOpen", _staysContextMenuOpen);
             _ini.Write("SyreTra", "FontSize", _fontSize);
-            _ini.Write("SyreTra", "FontFamily", _font.Name);
+            if (_font != null)
+            {
+                _ini.Write("SyreTra", "FontFamily", _font.Name);
+            }
             _log.Debug("ApplyFont");
         }
 

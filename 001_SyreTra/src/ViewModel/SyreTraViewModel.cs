@@ -125,15 +125,15 @@ namespace SyreTra.ViewModel
         {
             get
             {
-                // Truncates: brightness 128 gives 128 / 255 * 100 = 50.2, returned as 50.
-                return (int)((double)_p.brightness / 255 * 100);
+                // Rounds: brightness 128 gives 128 / 255 * 100 = 50.2, returned as 50.
+                return (int)Math.Round((double)_p.brightness / 255 * 100);
             }
 
             set
             {
-                // Also truncates, so a percent value does not round-trip: 50 stores 127, which
-                // reads back as 49; 100 stores 255.
-                _p.brightness = (byte)((double)value / 100.0 * 255);
+                // Also rounds, so a percent value round-trips: 50 stores 128, which reads back as
+                // 50; 100 stores 255.
+                _p.brightness = (byte)Math.Round((double)value / 100.0 * 255);
                 RaisePropertyChanged("BrightnessPercent");
                 RaisePropertyChanged("Brightness");
             }
@@ -1292,7 +1292,7 @@ namespace SyreTra.ViewModel
                 _log.Error(e.Message);
                 if (Application.Current != null)
                 {
-                    Application.Current.MainWindow.Close();
+                    Application.Current.MainWindow?.Close();
                     ErrorText = e.Message;
                 }
             }
@@ -1568,16 +1568,20 @@ namespace SyreTra.ViewModel
         }
 
         /// <summary>
-        /// Unsubscribes from the window and clears all four window fields at once, whichever window
-        /// closed; the next Show* call for any of them creates a new window.
+        /// Unsubscribes from the window and clears the field of the window that closed; the next
+        /// Show* call for it creates a new window.
         /// </summary>
         void CloseAWindow(object Sender, EventArgs args)
         {
             (Sender as Window).Closed -= CloseAWindow;
-            _sceneDefWindow = null;
-            _sceneSetupWindow = null;
-            _coverFlowWindow = null;
-            _taskSetupWizard = null;
+            if (Sender == _sceneDefWindow)
+                _sceneDefWindow = null;
+            if (Sender == _sceneSetupWindow)
+                _sceneSetupWindow = null;
+            if (Sender == _coverFlowWindow)
+                _coverFlowWindow = null;
+            if (Sender == _taskSetupWizard)
+                _taskSetupWizard = null;
 
         }
 
@@ -1835,7 +1839,7 @@ namespace SyreTra.ViewModel
             {
                 case PILEDMode.CCT:
 
-                    // Unlike BrightnessPercent, the "0" format rounds: brightness 191 gives 74.9,
+                    // Like BrightnessPercent, the "0" format rounds: brightness 191 gives 74.9,
                     // shown as 75.
                     ToolTipText = string.Format("{0:0} % / {1:0} K ",
                                         (double)s.SettingsList[j].brightness / 255 * 100,
@@ -2073,12 +2077,16 @@ namespace SyreTra.ViewModel
         /// <summary>
         /// Rebuilds the selection from the comma list by replaying SetGroups, so the same rules
         /// apply. "1,3" gives {1, 3} with multiple selection and {3} without, since each add then
-        /// clears the set. Every entry must parse as an integer, or Int32.Parse throws (as for the
-        /// middle entry of "1,,3"), and groupids has already been cleared by then.
+        /// clears the set. Unless every entry parses as an integer (the middle entry of "1,,3"
+        /// does not), the selection is left as it is.
         /// </summary>
         private void SelectGroups()
         {
             string[] grps = _selectedGroupsString.Split(',');
+            if (!grps.All(s => Int32.TryParse(s, out _)))
+            {
+                return;
+            }
             _p.groupids.Clear();
             foreach (string s in grps)
             {
