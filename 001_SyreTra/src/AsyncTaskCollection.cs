@@ -48,11 +48,9 @@ namespace SyreTra
 
         public bool HasChanged {
             get {
-                // Null until the file has been read or the tasks have been serialized.
+                // Null until the file has been read or the tasks have been written.
                 if (_origdata == null)
                     return true;
-                // Serialize() also stores its result as the new baseline. After this returns true,
-                // a second read returns false unless the tasks change again.
                 return !_origdata.Equals(Serialize());
             } 
         }
@@ -77,6 +75,7 @@ namespace SyreTra
             _taskFullPath = GetFilePath(_taskFilename);
             // When the file does not exist, no tasks load and the watcher stays without a path
             // until the first save sets it up.
+            if (_watcher != null) _watcher.Dispose();
             _watcher = new FileSystemWatcher();
             //init tasks from Json file
             if (File.Exists(_taskFullPath))
@@ -125,10 +124,13 @@ namespace SyreTra
         {
             try
             {
+                _asyncTaskParseException = null;
                 //initialize tasks from Json stream
                 List<AsyncTaskData> dl = Deserialize();
                 // Deserialize runs before the list is cleared, so a file that cannot be read or
                 // parsed leaves the current tasks in place.
+                foreach (TaskBase at in _tasklist)
+                    at.Dispose();
                 _tasklist.Clear();
                 foreach (AsyncTaskData t in dl)
                 {
@@ -170,8 +172,11 @@ namespace SyreTra
                 _watcher.EnableRaisingEvents = false;
                 Thread.Sleep(200);
                 string s=Serialize();
+                Directory.CreateDirectory(Path.GetDirectoryName(filename));
                 if(s!=string.Empty)
                 File.WriteAllText(filename, s);
+                // The written text becomes the baseline for HasChanged.
+                _origdata = s;
                 // Set up here when Load found no file.
                 if (_watcher.Path == string.Empty)
                         SetupFileSystemWatcher();
@@ -182,7 +187,8 @@ namespace SyreTra
                 _log.Error(e.Message);
 
                // Turned back on before rethrowing, so later edits to the file are still picked up.
-               _watcher.EnableRaisingEvents = true;
+               if (_watcher.Path != string.Empty)
+                   _watcher.EnableRaisingEvents = true;
                throw e;
             }
         }
@@ -206,8 +212,6 @@ namespace SyreTra
             jss.Converters.Add(new IPEndPointConverter());
             jss.Formatting=Formatting.Indented;
             rs=JsonConvert.SerializeObject(dl,jss);
-            // The written text becomes the baseline for HasChanged.
-            _origdata = rs;
             return rs;
         }
         //-----------------------------------------------------------------------
@@ -331,13 +335,14 @@ namespace SyreTra
                 Stop(false);
                 DoInitTasks();
                 if (this.OnFileChanged != null)
-                    OnFileChanged(this, true);
+                    OnFileChanged(this, _asyncTaskParseException == null);
                 Start(true);
                 _watcher.EnableRaisingEvents = true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Errors during the reload are dropped, and the watcher is turned back on.
+                // Errors during the reload are logged, and the watcher is turned back on.
+                _log.Error("Error OnChanged:" + ex.Message);
                 _watcher.EnableRaisingEvents = true;
             }
         }
@@ -357,7 +362,7 @@ namespace SyreTra
                 {
                     // Disposes each task, which only releases its token source. The tasks are not
                     // stopped here.
-                    if (_watcher != null) _watcher.EnableRaisingEvents = false;
+                    if (_watcher != null) { _watcher.EnableRaisingEvents = false; _watcher.Dispose(); }
                     foreach (TaskBase at in _tasklist)
                     {
                         if (at != null) at.Dispose();

@@ -60,9 +60,6 @@ namespace SyreTra
 
             _tmWait = new System.Timers.Timer();
             _tmWait.Elapsed += _tmWait_Tick;
-            // Interval is fixed from the default 10 s, before ConveyorWaitTime is read below, so a
-            // configured value does not change the timer.
-            _tmWait.Interval = _conveyorWaitTime * 1000;
             _tmWait.AutoReset = false;
             // Parse failures leave defaults: TryParse sets the IP to null and the ports to 0, so
             // the connect check below skips connecting.
@@ -76,6 +73,9 @@ namespace SyreTra
                 int.TryParse(t.data["ConveyorWaitTime"].ToString(), out _conveyorWaitTime);
             if (t.data.ContainsKey("RelaisNr"))
                 int.TryParse(t.data["RelaisNr"].ToString(), out _relaisNr);
+            // Set after ConveyorWaitTime is read; the timer takes no interval of 0 or less.
+            if (_conveyorWaitTime > 0)
+                _tmWait.Interval = _conveyorWaitTime * 1000;
             LogString = new System.Text.StringBuilder(100);
 
             IsValid = true;
@@ -100,6 +100,9 @@ namespace SyreTra
             }
             _lastScanned = string.Empty;
 
+            // The clients of the previous run are closed before new ones are created.
+            if (_scannerClient != null) _scannerClient.Close();
+            if (_relaisClient != null) _relaisClient.Close();
             _scannerClient = new TcpClient();
             // A 1000 ms ReceiveTimeout applies only to synchronous receives, not to the
             // BeginReceive used here.
@@ -160,11 +163,13 @@ namespace SyreTra
                     { 
                         _sb.Append(Encoding.ASCII.GetString(_scannerBuf, 0, bytes));
                     }
-                    // A code is complete once a newline arrives. The whole buffer, including
-                    // anything received after the newline, is treated as one code and then
-                    // cleared.
-                    if (_sb.ToString().Contains("\n"))
+                    // A code is complete once a newline arrives. Each code up to its newline is
+                    // handled in turn; anything received after the last newline is kept for the
+                    // next code.
+                    while (_sb.ToString().Contains("\n"))
                     {
+                        string rest = _sb.ToString().Substring(_sb.ToString().IndexOf('\n') + 1);
+                        _sb.Length -= rest.Length;
                         {
                             // The same code scanned twice in a row is reported only once; the
                             // compare uses the raw text with its line ending.
@@ -179,19 +184,21 @@ namespace SyreTra
                             }
                             
                         }
-                        _sb.Clear();
+                        _sb.Clear().Append(rest);
                     }
 
 
-                    // Re-arms the receive only after a successful EndReceive. A SocketException
-                    // ends receiving without reporting; a read of 0 bytes (peer closed) re-arms
-                    // anyway.
-                    StartReceiveScannerData();
+                    // Re-arms the receive only after an EndReceive that read data. A read of 0
+                    // bytes (peer closed) ends receiving.
+                    if (bytes > 0)
+                        StartReceiveScannerData();
                 }
             }
-            catch(SocketException)
+            catch(SocketException e)
             {
-                
+                // Reported only while running, so the disconnect made by a stop is no error.
+                if (IsRunning && OnTaskError != null)
+                    OnTaskError.BeginInvoke(this, e, null, null);
             }
             catch (Exception e)
             {
@@ -266,9 +273,8 @@ namespace SyreTra
             {
             if(disposing)
                 {
-                // Only clients that are still connected are closed here.
-                if (_scannerClient != null && _scannerClient.Connected) _scannerClient.Close();
-                if (_relaisClient != null && _relaisClient.Connected) _relaisClient.Close();
+                if (_scannerClient != null) _scannerClient.Close();
+                if (_relaisClient != null) _relaisClient.Close();
                 }
            
             _disposed = true;

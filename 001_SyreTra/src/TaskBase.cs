@@ -30,7 +30,7 @@ namespace SyreTra
         private bool _isAutostart;
         private bool _isVisible;
         /// <summary>
-        /// Written by the worker loop and by Stop, and read from other threads.
+        /// Written by Start, by the worker loop and by Stop, and read from other threads.
         /// </summary>
         private volatile bool _isRunning;
         private int _interval = 0;
@@ -200,17 +200,20 @@ namespace SyreTra
         /// </summary>
         public void Start()
         {
-            // A new source is created on each call, because a cancelled source cannot be reset.
-            _tokenSource = new CancellationTokenSource();
-            _ct = _tokenSource.Token;
             try
             {
                 // When any condition fails, nothing happens and no error is raised.
                 if (!IsRunning && IsValid && IsEnabled)
                 {
+                   // A new source is created on each start, because a cancelled source cannot be
+                   // reset.
+                   _tokenSource = new CancellationTokenSource();
+                   _ct = _tokenSource.Token;
                    // Runs on the UI thread before the work is scheduled.
                    DoBeforeRun();
-                   _task = Task.Factory.StartNew(() => { runTask(); }, _tokenSource.Token);
+                   // Set here, so a second Start before the worker runs finds the task running.
+                   _isRunning = true;
+                   _task = Task.Run(() => runTask(), _tokenSource.Token);
                 }
             }
             catch (Exception ex)
@@ -236,7 +239,7 @@ namespace SyreTra
         /// <summary>
         /// Runs the actual Task
         /// </summary>
-        protected async void runTask()
+        protected async Task runTask()
         {
             try
             {
