@@ -293,7 +293,7 @@ namespace NeoLinkBox
 					d.nl.ToByteArray();
 
 					IPEndPoint ep = new IPEndPoint(d.ep.Address, _sendToPort);
-					var sendbits = _udpclient.Send(d.nl.byArrBuffer, d.nl.byArrBuffer.Length, ep);
+					_udpclient.Send(d.nl.byArrBuffer, d.nl.byArrBuffer.Length, ep);
 
 					_log.Debug($"Sent data to {d.ep.Address}: mode:{Enum.GetName(typeof(NeoLinkMode), d.nl.byMode)}({d.nl.byMode})\taddress:{d.nl.byAddress}\tdata:0x{d.nl.data[0]:X2} 0x{d.nl.data[1]:X2} 0x{d.nl.data[2]:X2} 0x{d.nl.data[3]:X2} 0x{d.nl.data[4]:X2} 0x{d.nl.data[5]:X2}");
 
@@ -322,7 +322,7 @@ namespace NeoLinkBox
 			{
 				if (ccd.Value is IColorControl)
 				{
-					(ccd.Value as IColorControl).setBrightness((uint)frame.shortAddress, br, FadeTime, frame.mode, 255);
+					(ccd.Value as IColorControl).setBrightness(frame.shortAddress, br, FadeTime, frame.mode, 255);
 				}
 			}
 		}
@@ -336,7 +336,7 @@ namespace NeoLinkBox
 			{
 				if (ccd.Value is IColorControl)
 				{
-					(ccd.Value as IColorControl).setMired((uint)frame.shortAddress, (float)cct, FadeTime, frame.mode, 255);
+					(ccd.Value as IColorControl).setMired(frame.shortAddress, cct, FadeTime, frame.mode, 255);
 				}
 			}
 		}
@@ -351,21 +351,21 @@ namespace NeoLinkBox
 			{
 				if (ccd.Value is IColorControl)
 				{
-					(ccd.Value as IColorControl).setRGB((uint)frame.shortAddress, rgb, FadeTime, frame.mode, 255);
+					(ccd.Value as IColorControl).setRGB(frame.shortAddress, rgb, FadeTime, frame.mode, 255);
 				}
 			}
 		}
 
 		private void HandleXY(ref NeoLinkData2 frame)
 		{
-			CIECoords xy = new CIECoords((double)(BitConverter.ToUInt16(frame.nl.data, 0) / 65535.0), (double)(BitConverter.ToUInt16(frame.nl.data, 2) / 65535.0));
+			CIECoords xy = new CIECoords(BitConverter.ToUInt16(frame.nl.data, 0) / 65535.0, BitConverter.ToUInt16(frame.nl.data, 2) / 65535.0);
 			ushort FadeTime = (ushort)(BitConverter.ToUInt16(frame.nl.data, 4) * 100);
 
 			foreach (var ccd in _clients)
 			{
 				if (ccd.Value is IColorControl)
 				{
-					(ccd.Value as IColorControl).setXy((uint)frame.shortAddress, xy, FadeTime, frame.mode, 255);
+					(ccd.Value as IColorControl).setXy(frame.shortAddress, xy, FadeTime, frame.mode, 255);
 				}
 			}
 		}
@@ -378,7 +378,7 @@ namespace NeoLinkBox
 			{
 				if (ccd.Value is IIdentify)
 				{
-					(ccd.Value as IIdentify).Identify((uint)frame.shortAddress, (int)time, frame.mode);
+					(ccd.Value as IIdentify).Identify(frame.shortAddress, time, frame.mode);
 				}
 			}
 		}
@@ -726,33 +726,33 @@ namespace NeoLinkBox
 					byte len = frame.nl.data[2];
 					var grpName = Encoding.ASCII.GetString(frame.nl.data, 3, len);
 
-					ccd.AddToGroup(frame.shortAddress, (ushort)grpNr, grpName);
+					ccd.AddToGroup(frame.shortAddress, grpNr, grpName);
 
-					if (ccd.Groups.ContainsKey((ushort)grpNr))
+					if (ccd.Groups.ContainsKey(grpNr))
 					{
-						ccd.Groups[(ushort)grpNr].Name = grpName;
-						res = ccd.Groups[(ushort)grpNr].Devices.Contains((ushort)frame.shortAddress);
+						ccd.Groups[grpNr].Name = grpName;
+						res = ccd.Groups[grpNr].Devices.Contains(frame.shortAddress);
 					}
 					else
-						ccd.Groups.Add((ushort)grpNr, new Group((ushort)grpNr, grpName));
+						ccd.Groups.Add(grpNr, new Group(grpNr, grpName));
 
 					break;
 
 				case 1:     //remove
 
-					ccd.RemoveFromGroup((uint)frame.shortAddress, (ushort)grpNr);
-					if (ccd.Groups.ContainsKey((ushort)grpNr))
-						res = !ccd.Groups[(ushort)grpNr].Devices.Contains((ushort)frame.shortAddress);
+					ccd.RemoveFromGroup(frame.shortAddress, grpNr);
+					if (ccd.Groups.ContainsKey(grpNr))
+						res = !ccd.Groups[grpNr].Devices.Contains(frame.shortAddress);
 
 					break;
 
 				case 2:     //remove all
 
-					ccd.RemoveFromAllGroups((uint)frame.shortAddress);
+					ccd.RemoveFromAllGroups(frame.shortAddress);
 					// wait, the lighting device will answer individually 
 					System.Threading.Thread.Sleep(500);
 					if (ccd.Groups.Count > 0)
-						res = !ccd.Groups.Values.SelectMany(g => g.Devices).Contains((ushort)frame.shortAddress);
+						res = !ccd.Groups.Values.SelectMany(g => g.Devices).Contains(frame.shortAddress);
 
 					break;
 
@@ -784,7 +784,7 @@ namespace NeoLinkBox
 		{
 			var grpNr = frame.nl.data[0];
 			// needed to update shortname
-			ccd.ViewGroup(frame.shortAddress, (ushort)grpNr);
+			ccd.ViewGroup(frame.shortAddress, grpNr);
 			// wait, the lighting device will answer individually 
 			System.Threading.Thread.Sleep(500);
 
@@ -918,7 +918,7 @@ namespace NeoLinkBox
 			if (number == 0)
 			{
 				mode = DestinationMode.BROADCAST;
-				shortAddress = (ushort)_ccd.Broadcast_Address;
+				shortAddress = _ccd.Broadcast_Address;
 				res = true;
 			}
 
