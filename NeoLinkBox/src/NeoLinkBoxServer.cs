@@ -954,7 +954,7 @@ namespace NeoLinkBox
 		/// <returns></returns>
 		public bool AddObserver(ColorControlDevice ccd)
 		{
-			var res = _clients.TryGetValue(ccd.DeviceInfo.deviceType, out var ccd2);
+			var res = _clients.TryGetValue(ccd.DeviceInfo.deviceType, out _);
 			if (!res)
 			{
 				_clients.Add(ccd.DeviceInfo.deviceType, ccd);
