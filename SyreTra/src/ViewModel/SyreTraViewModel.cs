@@ -939,7 +939,7 @@ namespace SyreTra.ViewModel
                 _miDTCycle.Header = SyreTra.Properties.Resources.DaytimeCycle;
                 _miDTCycle.Name = "miDaytimeCycle";
                 _miDTCycle.Click += new RoutedEventHandler(SequenceClick);
-                _miDTCycle.Icon = new System.Windows.Controls.Image {Source = new BitmapImage(new Uri("pack://application:,,,/Images1/DTCycle.png"))};
+                _miDTCycle.Icon = new System.Windows.Controls.Image {Source = new BitmapImage(new Uri("pack://application:,,,/Images/DTCycle.png"))};
                 _miDTCycle.IsCheckable = true;
                 _miDTCycle.Tag = -1;
                 _miSequences.Items.Add(_miDTCycle);
@@ -1973,13 +1973,13 @@ namespace SyreTra.ViewModel
 
             if ((_p.Sequences.ListRunning != null) && (_p.Sequences.ListRunning.Count() > 0) || DTCycleEnabled)
             {
-                _miSequences.Icon = new System.Windows.Controls.Image {Source = new BitmapImage(new Uri("pack://application:,,,/Images1/Play.png"))};
+                _miSequences.Icon = new System.Windows.Controls.Image {Source = new BitmapImage(new Uri("pack://application:,,,/Images/Play.png"))};
                 int i = _p.Sequences.ListRunning.Count() + (DTCycleEnabled ? 1 : 0);
                 s = string.Format("{0} ({1})",SyreTra.Properties.Resources.Sequences,i);
             }
             else
             {
-                _miSequences.Icon = new System.Windows.Controls.Image { Source = new BitmapImage(new Uri("pack://application:,,,/Images1/Sequence.png")) };
+                _miSequences.Icon = new System.Windows.Controls.Image { Source = new BitmapImage(new Uri("pack://application:,,,/Images/Sequence.png")) };
                 ActualScene = null;
             }
 

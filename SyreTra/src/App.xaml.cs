@@ -281,30 +281,30 @@ namespace SyreTra
         {
             if (Company == CompanyType.Rendavex)
             {
-                var iconUri = new Uri("pack://application:,,,/Images1/rendavexK.ico", UriKind.RelativeOrAbsolute);
+                var iconUri = new Uri("pack://application:,,,/Images/rendavexK.ico", UriKind.RelativeOrAbsolute);
                 notifyIcon.IconSource = BitmapFrame.Create(iconUri);
                 Application.Current.Resources["CompanyBackground"] = Application.Current.Resources["RendavexBrush"];
                 Application.Current.Resources["CompanyTextColor"] = Application.Current.Resources["RendavexTextColor"];
-                Application.Current.Resources["CompanyIconPath"] = "/Images1/RendavexK.ico";
-                Application.Current.Resources["CompanyLogoPath"] = "pack://application:,,,/Images1/Rendavex.jpg";
+                Application.Current.Resources["CompanyIconPath"] = "/Images/RendavexK.ico";
+                Application.Current.Resources["CompanyLogoPath"] = "pack://application:,,,/Images/Rendavex.jpg";
             }
             else if (Company == CompanyType.Evvarix)
             {
-                var iconUri = new Uri("pack://application:,,,/Images1/Evvarix.ico", UriKind.RelativeOrAbsolute);
+                var iconUri = new Uri("pack://application:,,,/Images/Evvarix.ico", UriKind.RelativeOrAbsolute);
                 notifyIcon.IconSource = BitmapFrame.Create(iconUri);
                 Application.Current.Resources["CompanyBackground"] = Application.Current.Resources["EvvarixBrush"];
                 Application.Current.Resources["CompanyTextColor"] = Application.Current.Resources["EvvarixTextColor"];
-                Application.Current.Resources["CompanyIconPath"] = "/Images1/Evvarix.ico";
-                Application.Current.Resources["CompanyLogoPath"] = "pack://application:,,,/Images1/Evvarix.jpg";
+                Application.Current.Resources["CompanyIconPath"] = "/Images/Evvarix.ico";
+                Application.Current.Resources["CompanyLogoPath"] = "pack://application:,,,/Images/Evvarix.jpg";
             }
             else
             {
-                var iconUri = new Uri("pack://application:,,,/Images1/Evvarix.ico", UriKind.RelativeOrAbsolute);
+                var iconUri = new Uri("pack://application:,,,/Images/Evvarix.ico", UriKind.RelativeOrAbsolute);
                 notifyIcon.IconSource = BitmapFrame.Create(iconUri);
                 Application.Current.Resources["CompanyBackground"] = Application.Current.Resources["EvvarixBrush"];
                 Application.Current.Resources["CompanyTextColor"] = Application.Current.Resources["EvvarixTextColor"];
-                Application.Current.Resources["CompanyIconPath"] = "/Images1/Evvarix.ico";
-                Application.Current.Resources["CompanyLogoPath"] = "pack://application:,,,/Images1/Evvarix.jpg";
+                Application.Current.Resources["CompanyIconPath"] = "/Images/Evvarix.ico";
+                Application.Current.Resources["CompanyLogoPath"] = "pack://application:,,,/Images/Evvarix.jpg";
             }
         }
 

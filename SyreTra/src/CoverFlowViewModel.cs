@@ -105,13 +105,13 @@ namespace SyreTra
 
             //falls das standardbild für scenen nicht existiert, dann erstellen wir es hier
             String uri = System.IO.Path.Combine(_p.Scenes.ImagePath, "NoImage.png");
-            SaveUriImageToFile(new Uri("pack://application:,,,/Images1/NoImage.png"), uri);
+            SaveUriImageToFile(new Uri("pack://application:,,,/Images/NoImage.png"), uri);
 
             uri = System.IO.Path.Combine(_p.Sequences.ImagePath, "NoSequenceImage.png");
-            SaveUriImageToFile(new Uri("pack://application:,,,/Images1/NoSequenceImage.png"), uri);
+            SaveUriImageToFile(new Uri("pack://application:,,,/Images/NoSequenceImage.png"), uri);
 
             uri = System.IO.Path.Combine(_p.Scenes.ImagePath, "dtcycle.jpg");
-            SaveUriImageToFile(new Uri("pack://application:,,,/Images1/dtcycle.jpg"), uri);
+            SaveUriImageToFile(new Uri("pack://application:,,,/Images/dtcycle.jpg"), uri);
 
             _loadDeviceScenes = showDeviceScenes;
             _loadScenes = showScenes;
