@@ -8,7 +8,7 @@ using System.Windows.Controls;
 namespace SyreTra.UserControls
 {
     /// <summary>
-    /// Interaction logic for RectEditor.xaml
+    /// Interaction logic for RectEditorControl.xaml
     /// </summary>
     public partial class RectEditorControl : System.Windows.Controls.UserControl, INotifyPropertyChanged
     {
