@@ -9,8 +9,8 @@ namespace Evvarix.CIEChart
 
         public kd(PointF p1, PointF p2)
         {
-            this.k = (float)(p2.Y - p1.Y) / (float)(p2.X - p1.X);
-            this.d = (float)p2.Y - (this.k * (float)p2.X);
+            this.k = (p2.Y - p1.Y) / (p2.X - p1.X);
+            this.d = p2.Y - (this.k * p2.X);
         }
 
         // Halfway Constructor
@@ -21,7 +21,7 @@ namespace Evvarix.CIEChart
 
             this.k = ktmp;
 
-            this.d = (float)p1.X - (this.k * (float)p1.Y);
+            this.d = p1.X - (this.k * p1.Y);
         }
     }
 }
