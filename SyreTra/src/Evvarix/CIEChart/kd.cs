@@ -16,10 +16,7 @@ namespace Evvarix.CIEChart
         // Halfway Constructor
         public kd(PointF p1, float k1)
         {
-            float ktmp;
-            ktmp = 1.0f / k1;                                          // invert the steepness
-
-            this.k = ktmp;
+            this.k = 1.0f / k1;                                        // invert the steepness
 
             this.d = p1.X - (this.k * p1.Y);
         }
