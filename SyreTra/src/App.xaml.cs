@@ -222,8 +222,7 @@ namespace SyreTra
             }
 
             // Reads the stored preselected mode. NONE is used when the setting is absent.
-            SyreTraMode en = Settings.GetInstance().ReadEnum<SyreTraMode>("SyreTra", "PreSelectedSyreTraMode", SyreTraMode.NONE);
-            dc.SyreTraMode = en;
+            dc.SyreTraMode = Settings.GetInstance().ReadEnum<SyreTraMode>("SyreTra", "PreSelectedSyreTraMode", SyreTraMode.NONE);
 
             return true;
         }
@@ -247,8 +246,7 @@ namespace SyreTra
 
         private void SetFontSize()
         {
-            double fontSize = Settings.GetInstance().Read<double>("SyreTra", "FontSize", 14);
-            dc.FontSize = fontSize;
+            dc.FontSize = Settings.GetInstance().Read<double>("SyreTra", "FontSize", 14);
 
             string fontName = Settings.GetInstance().Read<string>("SyreTra", "FontFamily", "Arial");
             if(CheckFont(fontName))
