@@ -261,13 +261,13 @@ namespace SyreTra
         private bool CheckFont(string name)
         {
             bool fontOk = false;
-            InstalledFontCollection g = new InstalledFontCollection();
-            foreach (System.Drawing.FontFamily item in g.Families)
+            InstalledFontCollection installedFonts = new InstalledFontCollection();
+            foreach (System.Drawing.FontFamily item in installedFonts.Families)
             {
                 if (item.Name == name)
                     fontOk = true;
             }
-            g.Dispose();
+            installedFonts.Dispose();
             return fontOk;
         }
 
