@@ -84,8 +84,7 @@ namespace SyreTra
           @"Downloads");
       MSIFilePath = Path.Combine(DownloadPath, MSIFilePath);
       CmdFilePath = Path.Combine(DownloadPath, CmdFilePath);
-      AssemblyName assemblyName = Assembly.GetEntryAssembly().GetName();
-      ActualVersion = assemblyName.Version;
+      ActualVersion = Assembly.GetEntryAssembly().GetName().Version;
       isNewVersionAvailable = false;
       isDownloadComplete = false;
       _rootName = "Settings";
