@@ -782,7 +782,7 @@ namespace Evvarix
                     // Requires a connected ColorControlDeviceGroups device, because the ids are
                     // checked against its group table.
                     if ((_ccd as ColorControlDeviceGroups).Groups.ContainsKey(g))
-                        groupids.Add((int)g);
+                        groupids.Add(g);
                 }
             }
         }
@@ -1126,9 +1126,9 @@ namespace Evvarix
                     // Scene ids are narrowed to byte. The broadcast group uses broadcast mode;
                     // other groups use group mode.
                     if (grp.ID == this._ccd.Broadcast_Address)
-                        (this._ccd as IScene).StoreScene((uint)grp.ID, 0u, (byte)sceneid, DestinationMode.DEST_BROADCAST);
+                        (this._ccd as IScene).StoreScene(grp.ID, 0u, (byte)sceneid, DestinationMode.DEST_BROADCAST);
                     else
-                        (this._ccd as IScene).StoreScene((uint)grp.ID, 0u, (byte)sceneid, DestinationMode.DEST_GROUP);
+                        (this._ccd as IScene).StoreScene(grp.ID, 0u, (byte)sceneid, DestinationMode.DEST_GROUP);
 
                 }
             }
@@ -1146,9 +1146,9 @@ namespace Evvarix
                 foreach (Group grp in SelectedGroups)
                 {
                     if (grp.ID == this._ccd.Broadcast_Address)
-                        (this._ccd as IScene).RecallScene((uint)grp.ID, 0u, (byte)sceneid, DestinationMode.DEST_BROADCAST);
+                        (this._ccd as IScene).RecallScene(grp.ID, 0u, (byte)sceneid, DestinationMode.DEST_BROADCAST);
                     else
-                        (this._ccd as IScene).RecallScene((uint)grp.ID, 0u, (byte)sceneid, DestinationMode.DEST_GROUP);
+                        (this._ccd as IScene).RecallScene(grp.ID, 0u, (byte)sceneid, DestinationMode.DEST_GROUP);
                 }
             }
         }
