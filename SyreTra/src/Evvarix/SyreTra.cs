@@ -125,8 +125,7 @@ namespace Evvarix
                         }
                         // Pushes the cycle's current CCT at once instead of waiting for the
                         // cycle's next callback.
-                        int NewCCT = this._dtCycle.getCCT();
-                        this.NewCCTfromCTCycle(null, NewCCT, DateTime.Now, DaySpecialEvent.NONE);
+                        this.NewCCTfromCTCycle(null, this._dtCycle.getCCT(), DateTime.Now, DaySpecialEvent.NONE);
                     }
                     else
                     {
@@ -1170,8 +1169,7 @@ namespace Evvarix
                     Helper.IShellLink link = (Helper.IShellLink)new Helper.ShellLink();
 
                     // setup shortcut information
-                    Assembly a = Assembly.GetExecutingAssembly();
-                    string pathToExe = a.Location;
+                    string pathToExe = Assembly.GetExecutingAssembly().Location;
                     link.SetDescription("PILED Client");
                     link.SetPath(pathToExe);
 
