@@ -1822,7 +1822,7 @@ namespace Evvarix
                         // Values outside the native CCT range are sent as xy. Every command here
                         // fades over 100 ms, the value of CCT_STEP, and brightness is sent after
                         // the colour for each group.
-                        if(g.ActualCCTDuv.CCT < 2500 || g.ActualCCTDuv.CCT > 7000)
+                        if(g.ActualCCTDuv.CCT < MIN_CCT || g.ActualCCTDuv.CCT > MAX_CCT)
                         {
                             CIECoords i7000 = Photometric.CCT2xy(g.ActualCCTDuv.CCT, Observer.OBSERVER2);
                             (_ccd as IColorControl).setXy((uint)groupID, i7000, CCT_STEP, DestinationMode.DEST_GROUP);
