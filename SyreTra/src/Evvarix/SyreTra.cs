@@ -793,7 +793,7 @@ namespace Evvarix
         /// </summary>
         public bool DiscoverDevice()
         {
-            bool found = false;
+            bool allTried = false;
             bool flReturn = false;
             ColorControlDevice colDev = null;
             int i = 0;
@@ -802,7 +802,7 @@ namespace Evvarix
                 // Device types are tried in a fixed order, XBee then XComfort, and the first to
                 // report DeviceDiscoverResult.OK becomes _ccd. A missing native DLL ends the whole
                 // search with false.
-                while (!found)
+                while (!allTried)
                 {
                     switch (i++)
                     {
@@ -817,7 +817,7 @@ namespace Evvarix
                                 break;
                             }
                         default:
-                            found = true;
+                            allTried = true;
                             break;
                     }
                     if (colDev != null)
@@ -1158,13 +1158,13 @@ namespace Evvarix
         /// <param name="val"></param>
         void setAutostartLink(bool val)
         {
-            string startFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "SyreTra.lnk");
+            string linkPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "SyreTra.lnk");
             this._log.Debug($"setAutostartLink:{val}");
             if (val)
             {
                 // An existing link is left as it is, even if it points elsewhere. The setting is
                 // written and flushed in every case.
-                if (!File.Exists(startFolder))
+                if (!File.Exists(linkPath))
                 {
                     Helper.IShellLink link = (Helper.IShellLink)new Helper.ShellLink();
 
@@ -1175,13 +1175,13 @@ namespace Evvarix
 
                     // save it
                     IPersistFile file = (IPersistFile)link;
-                    file.Save(startFolder, false);
+                    file.Save(linkPath, false);
                 }
             }
             else
             {
-                if (File.Exists(startFolder))
-                    File.Delete(startFolder);
+                if (File.Exists(linkPath))
+                    File.Delete(linkPath);
             }
 
             Settings s = Settings.GetInstance();
@@ -1824,8 +1824,8 @@ namespace Evvarix
                         // the colour for each group.
                         if(g.ActualCCTDuv.CCT < MIN_CCT || g.ActualCCTDuv.CCT > MAX_CCT)
                         {
-                            CIECoords i7000 = Photometric.CCT2xy(g.ActualCCTDuv.CCT, Observer.OBSERVER2);
-                            (_ccd as IColorControl).setXy((uint)groupID, i7000, CCT_STEP, DestinationMode.DEST_GROUP);
+                            CIECoords xy = Photometric.CCT2xy(g.ActualCCTDuv.CCT, Observer.OBSERVER2);
+                            (_ccd as IColorControl).setXy((uint)groupID, xy, CCT_STEP, DestinationMode.DEST_GROUP);
 
                         }
                         else
