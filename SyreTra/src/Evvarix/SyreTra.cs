@@ -916,7 +916,7 @@ namespace Evvarix
                         if (id == 65535)
                             grps.Add(id);
                         else
-                            grps.Add(id + CCT_STEP);
+                            grps.Add(id + 100);
                     }
                     this.SendValue(new float[] { NewCCT }, groupids, PILEDMode.TemperatureQuick, 11, true);
                 }
@@ -1820,26 +1820,26 @@ namespace Evvarix
                     if(g.PILEDMode == PILEDMode.TemperatureQuick || g.PILEDMode == PILEDMode.TemperatureDuvPlus)
                     {
                         // Values outside the native CCT range are sent as xy. Every command here
-                        // fades over 100 ms, the value of CCT_STEP, and brightness is sent after
-                        // the colour for each group.
+                        // fades over 100 ms, and brightness is sent after the colour for each
+                        // group.
                         if(g.ActualCCTDuv.CCT < MIN_CCT || g.ActualCCTDuv.CCT > MAX_CCT)
                         {
                             CIECoords xy = Photometric.CCT2xy(g.ActualCCTDuv.CCT, Observer.OBSERVER2);
-                            (_ccd as IColorControl).setXy((uint)groupID, xy, CCT_STEP, DestinationMode.DEST_GROUP);
+                            (_ccd as IColorControl).setXy((uint)groupID, xy, 100, DestinationMode.DEST_GROUP);
 
                         }
                         else
-                            (_ccd as IColorControl).setCCT((uint)groupID, (float)g.ActualCCTDuv.CCT, CCT_STEP, DestinationMode.DEST_GROUP);
+                            (_ccd as IColorControl).setCCT((uint)groupID, (float)g.ActualCCTDuv.CCT, 100, DestinationMode.DEST_GROUP);
                     }
                     else if(g.PILEDMode == PILEDMode.TemperatureData)
                     {
-                        (_ccd as IColorControl).setXy((uint)groupID, g.ActualCIECoords, CCT_STEP, DestinationMode.DEST_GROUP);
+                        (_ccd as IColorControl).setXy((uint)groupID, g.ActualCIECoords, 100, DestinationMode.DEST_GROUP);
                     }
                     else
                     {
-                        (_ccd as IColorControl).setRGB((uint)groupID, new byte[] { g.ActualRGB.r, g.ActualRGB.g, g.ActualRGB.b }, CCT_STEP, DestinationMode.DEST_GROUP);
+                        (_ccd as IColorControl).setRGB((uint)groupID, new byte[] { g.ActualRGB.r, g.ActualRGB.g, g.ActualRGB.b }, 100, DestinationMode.DEST_GROUP);
                     }
-                    (_ccd as IColorControl).setBrightness((uint)groupID, g.Brightness, CCT_STEP, DestinationMode.DEST_GROUP);
+                    (_ccd as IColorControl).setBrightness((uint)groupID, g.Brightness, 100, DestinationMode.DEST_GROUP);
                 }
 
             }
