@@ -133,7 +133,7 @@ namespace SyreTra.ViewModel
             {
                 // Also rounds, so a percent value round-trips: 50 stores 128, which reads back as
                 // 50; 100 stores 255.
-                _p.brightness = (byte)Math.Round((double)value / 100.0 * 255);
+                _p.brightness = (byte)Math.Round(value / 100.0 * 255);
                 RaisePropertyChanged("BrightnessPercent");
                 RaisePropertyChanged("Brightness");
             }
@@ -2045,13 +2045,13 @@ namespace SyreTra.ViewModel
                 {
                     _p.groupids.Clear();
                 }
-                if ((grpid == (int)CcdDevice.Broadcast_Address) || (grpid == Int32.MaxValue))
+                if ((grpid == CcdDevice.Broadcast_Address) || (grpid == Int32.MaxValue))
                 {
                     _p.groupids.Clear();
                 }
-                if (_p.groupids.Contains((int)CcdDevice.Broadcast_Address))
+                if (_p.groupids.Contains(CcdDevice.Broadcast_Address))
                 {
-                    _p.groupids.Remove((int)CcdDevice.Broadcast_Address);
+                    _p.groupids.Remove(CcdDevice.Broadcast_Address);
                 }
                 if (_p.groupids.Contains(Int32.MaxValue))
                 {
@@ -2310,7 +2310,7 @@ namespace SyreTra.ViewModel
             {
                 DeviceData p = (_p.AssignedColorControlDevice as LTUbisys).Devices.Where(x => x.Value.Name.Contains("C4")).FirstOrDefault().Value;
                 if (p != null)
-                    (_p.AssignedColorControlDevice as LTUbisys).C4SetInputActionScenes((uint)p.Address, t);
+                    (_p.AssignedColorControlDevice as LTUbisys).C4SetInputActionScenes(p.Address, t);
             }
 
         }
@@ -2328,12 +2328,12 @@ namespace SyreTra.ViewModel
             if (!_isColorLoopStarted)
             {       
                 // enable
-                (_p.AssignedColorControlDevice as LTUbisys).SetColorLoop(65535, COLOR_LOOP_ACTION.ACTIVATE_COLOR_LOOP, COLOR_LOOP_DIRECTION.FORWARD, (UInt16)4, (UInt16)0, DestinationMode.DEST_SIMPLE, 255);
+                (_p.AssignedColorControlDevice as LTUbisys).SetColorLoop(65535, COLOR_LOOP_ACTION.ACTIVATE_COLOR_LOOP, COLOR_LOOP_DIRECTION.FORWARD, 4, 0, DestinationMode.DEST_SIMPLE, 255);
             }
             else
             {
                 // disable 
-                (_p.AssignedColorControlDevice as LTUbisys).SetColorLoop(65535, COLOR_LOOP_ACTION.DEACTIVATE_COLOR_LOOP, COLOR_LOOP_DIRECTION.FORWARD, (UInt16)4, (UInt16)0, DestinationMode.DEST_SIMPLE, 255);
+                (_p.AssignedColorControlDevice as LTUbisys).SetColorLoop(65535, COLOR_LOOP_ACTION.DEACTIVATE_COLOR_LOOP, COLOR_LOOP_DIRECTION.FORWARD, 4, 0, DestinationMode.DEST_SIMPLE, 255);
             }
 
             _isColorLoopStarted = !_isColorLoopStarted;
