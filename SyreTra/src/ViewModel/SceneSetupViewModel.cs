@@ -79,7 +79,7 @@ namespace SyreTra.ViewModel {
                             // Entering group or address mode keeps the previous ID until a group
                             // or device has been chosen. Until then a command still goes to the
                             // last target, for example the broadcast address.
-                            this._actualID = (int)this._ccd.Broadcast_Address;
+                            this._actualID = this._ccd.Broadcast_Address;
                             break;
                         case 1:
                             this._mode = DestinationMode.Group;
