@@ -2013,8 +2013,7 @@ namespace SyreTra.ViewModel
         {
             if ((sender is MenuItem) && ((sender as MenuItem).Tag != null) )
             {
-                int i = (int)(sender as MenuItem).Tag;
-                SetGroups(i, (sender as MenuItem).IsChecked, _p.allowMultipleGroupSelection);
+                SetGroups((int)(sender as MenuItem).Tag, (sender as MenuItem).IsChecked, _p.allowMultipleGroupSelection);
                 RaisePropertyChanged("SelectedGroupsString");
 
             }
@@ -2024,8 +2023,7 @@ namespace SyreTra.ViewModel
         {
             if ((sender is MenuItem) && ((sender as MenuItem).Tag != null))
             {
-                int i = (int)(sender as MenuItem).Tag;
-                SetDTCycleGroups(i, (sender as MenuItem).IsChecked, _p.allowMultipleGroupSelection);
+                SetDTCycleGroups((int)(sender as MenuItem).Tag, (sender as MenuItem).IsChecked, _p.allowMultipleGroupSelection);
                 RaisePropertyChanged("SelectedDTCycleGroupsString");
             }
         }
