@@ -365,9 +365,9 @@ namespace SyreTra.ViewModel
         /// to CCT, EXPERT while in EXPERT goes to CCT, and CCT while in CCT goes to RGB. The bool
         /// written by the binding is ignored; only which flag was set counts.
         /// </summary>
-        private void TogglePILEDMode(SyreTraMode p)
+        private void TogglePILEDMode(SyreTraMode mode)
         {
-            if (p == SyreTraMode.RGB)
+            if (mode == SyreTraMode.RGB)
             {
                 if (_syreTraMode == SyreTraMode.RGB)
                 {
@@ -378,7 +378,7 @@ namespace SyreTra.ViewModel
                     SyreTraMode = SyreTraMode.RGB;
                 }
             }
-            else if (p == SyreTraMode.CCT)
+            else if (mode == SyreTraMode.CCT)
             {
                 if (_syreTraMode == SyreTraMode.CCT)
                 {
@@ -389,7 +389,7 @@ namespace SyreTra.ViewModel
                     SyreTraMode = SyreTraMode.CCT;
                 }
             }
-            else if (p == SyreTraMode.EXPERT)
+            else if (mode == SyreTraMode.EXPERT)
             {
                 if (_syreTraMode == SyreTraMode.EXPERT)
                 {
@@ -1790,12 +1790,12 @@ namespace SyreTra.ViewModel
         /// Text for the current mode: brightness 128 at 2700 K gives "50 % / 2700 K ". The balloon
         /// title copies the tooltip, and the message stays empty.
         /// </summary>
-        private void getBalloonText(PILEDMode p)
+        private void getBalloonText(PILEDMode mode)
         {
             BalloonTipTitle = string.Empty;
             BalloonTipMessage = string.Empty;
 
-            switch (p)
+            switch (mode)
             {
                 case PILEDMode.CCT:
 
@@ -2145,15 +2145,15 @@ namespace SyreTra.ViewModel
                 }
             }
 
-            int x = _p.SelectedGroups.Count();
-            if (x == 0)
+            int selectedCount = _p.SelectedGroups.Count();
+            if (selectedCount == 0)
             {
                 if (_miGroupsNone != null)
                 {
                     _miGroupsNone.IsChecked = true;
                 }
             }
-            else if (x == 1)
+            else if (selectedCount == 1)
             {
                 s = s + " (" + _p.SelectedGroups.First().Name + ")";
             }
