@@ -1206,10 +1206,10 @@ namespace SyreTra.ViewModel
 
         private void setMenuItemsVisibility(string name, ContextMenu Menu, Visibility v)
         {
-            MenuItem mInvisible = getMenuItemByName(name, Menu.Items);
-            if (mInvisible != null)
+            MenuItem menuItem = getMenuItemByName(name, Menu.Items);
+            if (menuItem != null)
             {
-                mInvisible.Visibility = v;
+                menuItem.Visibility = v;
             }
         }
 
@@ -2306,9 +2306,9 @@ namespace SyreTra.ViewModel
             
             if (_p.AssignedColorControlDevice is LTUbisys)
             {
-                DeviceData p = (_p.AssignedColorControlDevice as LTUbisys).Devices.Where(x => x.Value.Name.Contains("C4")).FirstOrDefault().Value;
-                if (p != null)
-                    (_p.AssignedColorControlDevice as LTUbisys).C4SetInputActionScenes(p.Address, t);
+                DeviceData device = (_p.AssignedColorControlDevice as LTUbisys).Devices.Where(x => x.Value.Name.Contains("C4")).FirstOrDefault().Value;
+                if (device != null)
+                    (_p.AssignedColorControlDevice as LTUbisys).C4SetInputActionScenes(device.Address, t);
             }
 
         }
