@@ -23,7 +23,7 @@ namespace SyreTra
         {
             // Must run before Left, which is computed from this width; needs the constructor's
             // SettingsViewModel.
-            this.Width = (double)(DataContext as SettingsViewModel).TotalWidth;
+            this.Width = (DataContext as SettingsViewModel).TotalWidth;
             // Height stays 400 from the XAML, so a 1040-high work area gives Top 630.
             this.Top = System.Windows.SystemParameters.WorkArea.Height - this.Height - 10;
             this.Left = System.Windows.SystemParameters.PrimaryScreenWidth - this.Width;

@@ -961,7 +961,7 @@ namespace SyreTra.ViewModel
                         _usbStickSerialNr = ((LTUbisys)syreTra.AssignedColorControlDevice).SerialNumber;
                         break;
                     case (PILEDControl.DeviceType.NEOLINK):
-                        _boxIPAddress = ((ColorControlDevice)((NeoLink)syreTra.AssignedColorControlDevice)).DeviceInfo.ipAddress;
+                        _boxIPAddress = ((NeoLink)syreTra.AssignedColorControlDevice).DeviceInfo.ipAddress;
                         break;
                 }
             }
