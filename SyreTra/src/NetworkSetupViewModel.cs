@@ -1091,10 +1091,9 @@ namespace SyreTra
             {
                 if (MessageBox.Show(Resources.ReallyDeleteLight, Resources.Confirmation, MessageBoxButton.YesNoCancel, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    DeviceData result = null;
                     // The light is taken out of every group's member list too, so no group keeps
                     // pointing at it. The field is cleared directly, so no stop-identify is sent.
-                    if (_ccd.Devices.TryRemove(_currentDevice.Address, out result))
+                    if (_ccd.Devices.TryRemove(_currentDevice.Address, out _))
                     {
                         foreach (var g in _ccd.Groups)
                         {

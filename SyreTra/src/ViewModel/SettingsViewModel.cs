@@ -476,12 +476,11 @@ namespace SyreTra.ViewModel
             _hotkeyMouseHookSource = new List<KeyModifier>(4);
             _hotkeyMouseHookSource.AddRange(new KeyModifier[] { KeyModifier.Alt, KeyModifier.Ctrl, KeyModifier.Shift });
             useMousehook = _ini.Read("SyreTra", "UseMouseHookup", false);
-            MouseMessages mouseMessages;
             // TryParse fills the backing fields directly and skips the property setters. The
             // change notifications are therefore raised by hand after each call.
-            MouseHook.TryParse(_ini.Read("SyreTra", "MouseHookup_Brightness", ""), out _mouseHookKeyBrightness, out mouseMessages);
+            MouseHook.TryParse(_ini.Read("SyreTra", "MouseHookup_Brightness", ""), out _mouseHookKeyBrightness, out _);
             RaisePropertyChanged("MouseHookKeyBrightness");
-            MouseHook.TryParse(_ini.Read("SyreTra", "MouseHookup_CCT", ""), out _mouseHookKeyCCT, out mouseMessages);
+            MouseHook.TryParse(_ini.Read("SyreTra", "MouseHookup_CCT", ""), out _mouseHookKeyCCT, out _);
             RaisePropertyChanged("MouseHookKeyCCT");
         }
 
@@ -581,12 +580,11 @@ namespace SyreTra.ViewModel
             {
                 try
                 {
-                    String ErrorMessages;
                     // A path is accepted only if the file exists and passes Sequences.isValidXML.
                     // Otherwise the previous file is kept without a message. Only exceptions from
                     // these checks are shown to the user.
                     if (File.Exists(value) &&
-                        Sequences.isValidXML(value, true, out ErrorMessages))
+                        Sequences.isValidXML(value, true, out _))
                     {
                         _sequenceFile = value;
                         RaisePropertyChanged("SequenceFullPath");
@@ -614,9 +612,8 @@ namespace SyreTra.ViewModel
                 // must be a path that File.Exists can resolve, not only a name.
                 try
                 {
-                    String ErrorMessages;
                     if (File.Exists(value) &&
-                        Sequences.isValidXML(value, true, out ErrorMessages))
+                        Sequences.isValidXML(value, true, out _))
                     {
                         _sequenceFile = value;
                         RaisePropertyChanged("SequenceFileName");
