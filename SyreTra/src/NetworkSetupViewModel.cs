@@ -1383,11 +1383,9 @@ namespace SyreTra
                             {
                                 foreach (var element in dropInfo.Data as List<KeyValuePair<ushort, DeviceData>>)
                                 {
-                                    // The element is already a KeyValuePair; boxing it to a
-                                    // nullable and reading .Value.Value just gets the DeviceData
-                                    // out. Each pass overwrites _currentDevice, so after a
-                                    // multi-drop the last dropped light stays current.
-                                    _currentDevice = (element as KeyValuePair<ushort, DeviceData>?).Value.Value;
+                                    // Each pass overwrites _currentDevice, so after a multi-drop
+                                    // the last dropped light stays current.
+                                    _currentDevice = element.Value;
                                     AddLighttoGroup();
                                 }
                             }
@@ -1410,7 +1408,7 @@ namespace SyreTra
                             {
                                 foreach (var element in dropInfo.Data as List<KeyValuePair<ushort, DeviceData>>)
                                 {
-                                    _currentDevice = (element as KeyValuePair<ushort, DeviceData>?).Value.Value;
+                                    _currentDevice = element.Value;
                                     DeleteLightfromGroup();
                                 }
                             }
