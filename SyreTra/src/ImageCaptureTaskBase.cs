@@ -278,7 +278,7 @@ namespace SyreTra
                     {
                         foreach (int gr in item.Groups)
                         {
-                            (ccd as IColorControl).setCCT((UInt32)gr, (float)_neutralCCT, 0, DestinationMode.Persistent, 255);
+                            (ccd as IColorControl).setCCT((UInt32)gr, _neutralCCT, 0, DestinationMode.Persistent, 255);
                         }
                     }
                 }
