@@ -76,11 +76,11 @@ namespace SyreTra
                 FilterInfoCollection infos = new FilterInfoCollection(FilterCategory.VideoInputDevice);
                 for (int i = 0; i < infos.Count; i++)
                 {
-                    string a = infos[i].MonikerString;
-                    if (a.Contains(_monikerString))
+                    string moniker = infos[i].MonikerString;
+                    if (moniker.Contains(_monikerString))
                     {
                         CameraType = CameraType.USB;
-                        _monikerString = a;
+                        _monikerString = moniker;
                     }
                 }
             }
@@ -632,9 +632,9 @@ namespace SyreTra
                 {
                     for (deg = 0; deg < 360; deg++)
                     {
-                        double rad2 = deg * System.Math.PI / 180;
-                        actualX = radX + (int)(rad * System.Math.Cos(rad2));
-                        actualY = radY + (int)(rad * System.Math.Sin(rad2));
+                        double angle = deg * System.Math.PI / 180;
+                        actualX = radX + (int)(rad * System.Math.Cos(angle));
+                        actualY = radY + (int)(rad * System.Math.Sin(angle));
                         if (GetPixel(bitmapData, bytesPerPixel, actualX, actualY, ref r, ref g, ref b))
                             pixelCnt++;
                     }
@@ -656,9 +656,9 @@ namespace SyreTra
                 {
                     for (deg = 0; deg < 360; deg++)
                     {
-                        double rad2 = deg * System.Math.PI / 180;
-                        actualX = (int)(radX + rad  * System.Math.Cos(rad2));
-                        actualY = (int)(radY + ellipsB * System.Math.Sin(rad2));
+                        double angle = deg * System.Math.PI / 180;
+                        actualX = (int)(radX + rad  * System.Math.Cos(angle));
+                        actualY = (int)(radY + ellipsB * System.Math.Sin(angle));
                         if (GetPixel(bitmapData, bytesPerPixel, actualX, actualY, ref r, ref g, ref b))
                             pixelCnt++;
                     }
