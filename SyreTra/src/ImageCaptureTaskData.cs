@@ -234,8 +234,8 @@ namespace SyreTra
             // Tag points back to this group so mouse handlers on the canvas can find the data
             // object behind a shape or label.
             _shape.Tag = this;
-            _shape.Height = (double)Rect.Height;
-            _shape.Width = (double)Rect.Width;
+            _shape.Height = Rect.Height;
+            _shape.Width = Rect.Width;
             // A circle is drawn from the rectangle's height alone; for example a 20x40 rectangle
             // gives a 40x40 circle.
             if (Algorithm == CaptureAlgorithm.CIRCLE) _shape.Width = _shape.Height;
