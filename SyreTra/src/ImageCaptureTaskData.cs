@@ -74,14 +74,14 @@ namespace SyreTra
 
         public FrameworkElement ResolveEditor(Xceed.Wpf.Toolkit.PropertyGrid.PropertyItem propertyItem)
         {
-            ImageCaptureTaskBase icgd = null;
+            ImageCaptureTaskBase task = null;
             if (propertyItem.ParentElement.DataContext is ImageCaptureTaskBase)
             {
-                icgd = (ImageCaptureTaskBase)propertyItem.ParentElement.DataContext;
+                task = (ImageCaptureTaskBase)propertyItem.ParentElement.DataContext;
             }
             else
                 return null;
-            editor = new TimesEditorControl(icgd);
+            editor = new TimesEditorControl(task);
             return editor;
         }
 
