@@ -261,21 +261,21 @@ namespace SyreTra.UserControls
             // position the left side
             if (m.X >= _startPoint.X)
             {
-                _selectedArea.SetValue(Canvas.LeftProperty, (double)_startPoint.X);
+                _selectedArea.SetValue(Canvas.LeftProperty, _startPoint.X);
             }
             else
             {
-                _selectedArea.SetValue(Canvas.LeftProperty, (double)m.X);
+                _selectedArea.SetValue(Canvas.LeftProperty, m.X);
             }
 
             // position the top 
             if (m.Y >= _startPoint.Y)
             {
-                _selectedArea.SetValue(Canvas.TopProperty, (double)_startPoint.Y);
+                _selectedArea.SetValue(Canvas.TopProperty, _startPoint.Y);
             }
             else
             {
-                _selectedArea.SetValue(Canvas.TopProperty, (double)m.Y);
+                _selectedArea.SetValue(Canvas.TopProperty, m.Y);
             }
 
             // format the shape
@@ -374,7 +374,7 @@ namespace SyreTra.UserControls
                 // only disconnect the camera if it was connected for the window. Otherwise its owner must close the camera itself
                 if (connectedTasks.Remove(((sender as ImagePreview).DataContext as ImagePreviewViewModel).Task))
                 {
-                    (((sender as ImagePreview).DataContext as ImagePreviewViewModel).Task as ImageCaptureTaskBase).Disconnect();
+                    ((sender as ImagePreview).DataContext as ImagePreviewViewModel).Task.Disconnect();
                 }
 
                 ((sender as ImagePreview).DataContext as ImagePreviewViewModel).Task.NewVideoFrame -= (sender as ImagePreview).NewFrame;
