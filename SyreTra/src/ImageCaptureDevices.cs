@@ -292,10 +292,8 @@ namespace SyreTra
             }
         }
 
-        public static BitmapImage Bitmap2BitmapImage(System.Drawing.Bitmap b)
+        public static BitmapImage Bitmap2BitmapImage(System.Drawing.Bitmap bitmap)
         {
-            var bitmap = b;
-
             var memory = new System.IO.MemoryStream();
             bitmap.Save(memory, ImageFormat.Bmp);
 
