@@ -130,9 +130,9 @@ namespace SyreTra
             Dictionary<IPAddress, string> result = new Dictionary<IPAddress, string>(3);
 
             // we'll need a udp client
-            System.Net.Sockets.UdpClient c = new System.Net.Sockets.UdpClient();
+            System.Net.Sockets.UdpClient sendClient = new System.Net.Sockets.UdpClient();
             // and one that does the receving
-            System.Net.Sockets.UdpClient c2 = new System.Net.Sockets.UdpClient();
+            System.Net.Sockets.UdpClient receiveClient = new System.Net.Sockets.UdpClient();
             try
             {
                 int port = 12222;
@@ -140,12 +140,12 @@ namespace SyreTra
                 byte[] senddata = Encoding.ASCII.GetBytes(data);
 
                 IPEndPoint endPoint = new IPEndPoint(IPAddress.Broadcast, port);
-                c.EnableBroadcast = true;
+                sendClient.EnableBroadcast = true;
 
                 // we'll receive all here
                 IPEndPoint localEP = new IPEndPoint(IPAddress.Any, port);
-                c2.Client.ReceiveTimeout = 4000;
-                c2.Client.Bind(localEP);
+                receiveClient.Client.ReceiveTimeout = 4000;
+                receiveClient.Client.Bind(localEP);
                 List<IPAddress> localIPAdressList = GetAllLocalIPv4();
 
                 // return how many?
@@ -153,10 +153,10 @@ namespace SyreTra
 
                 while (cnt++ < 10)
                 {
-                    c.Send(senddata, senddata.Length, endPoint);
+                    sendClient.Send(senddata, senddata.Length, endPoint);
 
                     // and wait for the specified time until we receive
-                    byte[] recv = c2.Receive(ref localEP);
+                    byte[] recv = receiveClient.Receive(ref localEP);
                     string response = Encoding.ASCII.GetString(recv);
 
                     // drop results we've seen already
@@ -173,8 +173,8 @@ namespace SyreTra
             }
             finally
             {
-                c.Close();
-                c2.Close();
+                sendClient.Close();
+                receiveClient.Close();
             }
             return result;
         }
