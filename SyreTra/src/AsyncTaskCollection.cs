@@ -147,8 +147,7 @@ namespace SyreTra
                         args[0] = t;
                         // The type must derive from TaskBase and have a public constructor taking
                         // one AsyncTaskData.
-                        object dataInstance = Activator.CreateInstance(type, args);
-                        _tasklist.Add((TaskBase)dataInstance);
+                        _tasklist.Add((TaskBase)Activator.CreateInstance(type, args));
                     }
                 }
             }
@@ -199,7 +198,6 @@ namespace SyreTra
         {
             List<AsyncTaskData> dl = new List<AsyncTaskData>(_tasklist.Count);
             JsonSerializerSettings jss;
-            string rs;
             foreach (TaskBase task in _tasklist)
             {
                 // Lets each task copy its state into Data before Data is written.
@@ -211,8 +209,7 @@ namespace SyreTra
             jss.Converters.Add(new IPAddressConverter());
             jss.Converters.Add(new IPEndPointConverter());
             jss.Formatting=Formatting.Indented;
-            rs=JsonConvert.SerializeObject(dl,jss);
-            return rs;
+            return JsonConvert.SerializeObject(dl,jss);
         }
         //-----------------------------------------------------------------------
         /// <summary>
