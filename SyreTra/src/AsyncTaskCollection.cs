@@ -219,25 +219,25 @@ namespace SyreTra
         private string GetFilePath(string filename)
         {
             // Only a bare file name is relocated. A name with a directory is used as given.
-            string path = Path.GetDirectoryName(filename);
-            string p = filename;
-            if (path == string.Empty)
+            string directory = Path.GetDirectoryName(filename);
+            string fullPath = filename;
+            if (directory == string.Empty)
             {
                 if (Assembly.GetEntryAssembly() != null)
                 {
-                    string _appPath = System.IO.Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location);
+                    string appName = System.IO.Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location);
                     // For example, "AsyncTasks.json" run from SyreTra.exe becomes
                     // CommonApplicationData\SyreTra\AsyncTasks.json.
-                    p = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), _appPath, filename);
+                    fullPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), appName, filename);
                 }
                 else
                 {
                     // Without an entry assembly, the file goes next to the calling assembly.
                     if (Assembly.GetCallingAssembly() != null)
-                        p = System.IO.Path.Combine(Path.GetDirectoryName(Assembly.GetCallingAssembly().Location), filename);
+                        fullPath = System.IO.Path.Combine(Path.GetDirectoryName(Assembly.GetCallingAssembly().Location), filename);
                 }
             }
-            return p;
+            return fullPath;
         }
         //-----------------------------------------------------------------------
         /// <summary>
