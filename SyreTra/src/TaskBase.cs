@@ -285,7 +285,6 @@ namespace SyreTra
         /// </summary>
         private bool IsTimeToRun()
         {
-            bool rs = false;
             DateTime dt = DateTime.Now;
             double deltatime = (DateTime.Now - _lastRun).TotalSeconds;
             // Only hour and minute are compared, and the date part of each entry is ignored. The
@@ -299,7 +298,7 @@ namespace SyreTra
                     return true;
                 }
             }
-            return rs;
+            return false;
         }
         protected virtual void DoBeforeRun()
         {
