@@ -293,7 +293,7 @@ namespace SyreTra
             foreach (RunAtTime r in _runAt)
             {
                 //test of timepart only until minutes
-                if (String.Format("{0:HH:mm}", dt).Equals(String.Format("{0:HH:mm}", r.Timestamp)) && deltatime >= 60)
+                if (String.Format("{0:HH:mm}", dt).Equals(String.Format("{0:HH:mm}", r.Timestamp)) && deltatime >= SECONDS_60)
                 {
                     return true;
                 }
