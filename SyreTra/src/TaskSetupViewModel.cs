@@ -421,7 +421,7 @@ namespace SyreTra
             else if (_selectedItem is ImageCaptureTaskBase || _selectedItem is ImageCaptureGroupData)
             {
                 int max_index = 0;
-                ImageCaptureTaskBase parent = (_selectedItem is ImageCaptureTaskBase) ? (_selectedItem as ImageCaptureTaskBase) : (_selectedItem as ImageCaptureGroupData).Parent as ImageCaptureTaskBase;
+                ImageCaptureTaskBase parent = (_selectedItem is ImageCaptureTaskBase) ? (_selectedItem as ImageCaptureTaskBase) : (_selectedItem as ImageCaptureGroupData).Parent;
                 if (parent != null)
                 {
                     // Compute new id
@@ -468,7 +468,7 @@ namespace SyreTra
                     // silently skipped.
                     if (_currentImageCaptureGroup.Parent != null)
                     {
-                        (_currentImageCaptureGroup.Parent as ImageCaptureTaskBase).ImagetaskData.GroupData.Remove(_currentImageCaptureGroup);
+                        _currentImageCaptureGroup.Parent.ImagetaskData.GroupData.Remove(_currentImageCaptureGroup);
                     }
                 }
             }

@@ -523,7 +523,7 @@ namespace SyreTra
                 {
                     if (_currentImageCaptureGroup.Parent != null)
                     {
-                        (_currentImageCaptureGroup.Parent as ImageCaptureTaskBase).ImagetaskData.GroupData.Remove(_currentImageCaptureGroup);
+                        _currentImageCaptureGroup.Parent.ImagetaskData.GroupData.Remove(_currentImageCaptureGroup);
                     }
                 }
             }
