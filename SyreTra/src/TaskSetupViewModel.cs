@@ -414,8 +414,7 @@ namespace SyreTra
                 // add "task" to task root
                 if ((_selectedItem as TreeViewItem).Tag.ToString().Equals("0"))
                 {
-                    ImageCaptureTaskBase tb = new ImageCaptureTaskBase(new AsyncTaskData(typeof(ImageCaptureTaskBase).ToString()));
-                    _p.Tasks.List.Add(tb);
+                    _p.Tasks.List.Add(new ImageCaptureTaskBase(new AsyncTaskData(typeof(ImageCaptureTaskBase).ToString())));
                 }
             }
             else if (_selectedItem is ImageCaptureTaskBase || _selectedItem is ImageCaptureGroupData)
@@ -432,8 +431,7 @@ namespace SyreTra
                             g.ID = max_index++;
                         }
                     }
-                    ImageCaptureGroupData taskData = new ImageCaptureGroupData(max_index, parent);
-                    parent.ImagetaskData.GroupData.Add(taskData);
+                    parent.ImagetaskData.GroupData.Add(new ImageCaptureGroupData(max_index, parent));
                     // The group list does not refresh the tree by itself, so a manual refresh is
                     // needed.
                     tviTasks.Items.Refresh();

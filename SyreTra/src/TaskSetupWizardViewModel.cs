@@ -507,8 +507,7 @@ namespace SyreTra
                     }
                 }
 
-                ImageCaptureGroupData taskData = new ImageCaptureGroupData(max_index, parent);
-                parent.ImagetaskData.GroupData.Add(taskData);
+                parent.ImagetaskData.GroupData.Add(new ImageCaptureGroupData(max_index, parent));
             }
         }
 
