@@ -36,8 +36,7 @@ namespace SyreTra.UserControls
         /// </summary>
         public SelectGroupsWindow(ColorControlDeviceGroups c) : this()
         {
-            var ct = new SelectedGroupsViewModel(c);
-            this.DataContext = ct;
+            this.DataContext = new SelectedGroupsViewModel(c);
         }
     }
 }

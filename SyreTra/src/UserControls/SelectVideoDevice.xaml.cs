@@ -42,8 +42,7 @@ namespace SyreTra.UserControls
             PropertyChangedEventHandler handler = PropertyChanged;  
             if (handler != null)  
             {  
-                PropertyChangedEventArgs e = new PropertyChangedEventArgs(propertyName);  
-                handler(this, e);  
+                handler(this, new PropertyChangedEventArgs(propertyName));  
             }  
         }  
         #endregion  //INotifyPropertyChanged Members
