@@ -69,8 +69,7 @@ namespace SyreTra
                 }
                 // Both boxes are parsed whichever one lost focus. An empty or unparsable partner
                 // box throws, and the message box shows the error.
-                CIECoords _coord = new CIECoords(float.Parse(this.txtX.Text), float.Parse(this.txtY.Text));
-                Evvarix.CIEChart.CIEChart.SetPoint(cnvCIE, _coord);
+                Evvarix.CIEChart.CIEChart.SetPoint(cnvCIE, new CIECoords(float.Parse(this.txtX.Text), float.Parse(this.txtY.Text)));
                 // Rewrites both boxes from the point the chart holds after SetPoint, to three
                 // decimals.
                 this.txtX.Text = string.Format("{0:0.000}", CIEChart.ActualCie.x);
@@ -89,8 +88,7 @@ namespace SyreTra
             {
                 // Parse or conversion errors are ignored silently. This path updates only the
                 // chart and the boxes, not the view model.
-                CIECoords _coord = Photometric.CCT2xy(double.Parse(this.txtCCT.Text));
-                Evvarix.CIEChart.CIEChart.SetPoint(cnvCIE, _coord);
+                Evvarix.CIEChart.CIEChart.SetPoint(cnvCIE, Photometric.CCT2xy(double.Parse(this.txtCCT.Text)));
                 this.txtX.Text = string.Format("{0:0.000}", CIEChart.ActualCie.x);
                 this.txtY.Text = string.Format("{0:0.000}", CIEChart.ActualCie.y);
             }
@@ -102,11 +100,10 @@ namespace SyreTra
             if (e.ChangedButton == MouseButton.Left)
             {
                 System.Windows.Point point1 = e.GetPosition((Canvas)sender);
-                var p1 = new System.Drawing.PointF((float)point1.X, (float)point1.Y);
 
                 // A left click is the only handler here that writes the chosen point back to the
                 // view model's XY.
-                CIEChart.SetPoint(cnvCIE, p1);
+                CIEChart.SetPoint(cnvCIE, new System.Drawing.PointF((float)point1.X, (float)point1.Y));
                 (this.DataContext as SyreTra.ViewModel.SyreTraViewModel).XY = new float[] { (float)CIEChart.ActualCie.x, (float)CIEChart.ActualCie.y };
             }
         }
@@ -114,8 +111,7 @@ namespace SyreTra
         public void Update()
         {
             // DataContext must be a SyreTraViewModel. Any other or null context throws here.
-            CIECoords _coord = new CIECoords((this.DataContext as SyreTra.ViewModel.SyreTraViewModel).X, (this.DataContext as SyreTra.ViewModel.SyreTraViewModel).Y);
-            Evvarix.CIEChart.CIEChart.SetPoint(cnvCIE, _coord);
+            Evvarix.CIEChart.CIEChart.SetPoint(cnvCIE, new CIECoords((this.DataContext as SyreTra.ViewModel.SyreTraViewModel).X, (this.DataContext as SyreTra.ViewModel.SyreTraViewModel).Y));
         }
 
         private void cnvCIE_MouseMove(object sender, MouseEventArgs e)
