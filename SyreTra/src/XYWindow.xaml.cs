@@ -99,11 +99,11 @@ namespace SyreTra
         {
             if (e.ChangedButton == MouseButton.Left)
             {
-                System.Windows.Point point1 = e.GetPosition((Canvas)sender);
+                System.Windows.Point point = e.GetPosition((Canvas)sender);
 
                 // A left click is the only handler here that writes the chosen point back to the
                 // view model's XY.
-                CIEChart.SetPoint(cnvCIE, new System.Drawing.PointF((float)point1.X, (float)point1.Y));
+                CIEChart.SetPoint(cnvCIE, new System.Drawing.PointF((float)point.X, (float)point.Y));
                 (this.DataContext as SyreTra.ViewModel.SyreTraViewModel).XY = new float[] { (float)CIEChart.ActualCie.x, (float)CIEChart.ActualCie.y };
             }
         }
@@ -116,9 +116,9 @@ namespace SyreTra
 
         private void cnvCIE_MouseMove(object sender, MouseEventArgs e)
         {
-            System.Windows.Point point1 = e.GetPosition((Canvas)sender);
+            System.Windows.Point point = e.GetPosition((Canvas)sender);
             // The readout is live and changes nothing.
-            CIECoords _pos = Evvarix.CIEChart.CIEChart.PixelToXY(new System.Drawing.PointF((float)point1.X, (float)point1.Y));
+            CIECoords _pos = Evvarix.CIEChart.CIEChart.PixelToXY(new System.Drawing.PointF((float)point.X, (float)point.Y));
             lblX.Content = string.Format("({0:0.000})", _pos.x);
             lblY.Content = string.Format("({0:0.000})", _pos.y);
         }
