@@ -104,14 +104,14 @@ namespace SyreTra
             _flow.OnStopButtonClick += StopButtonClick;
 
             //falls das standardbild für scenen nicht existiert, dann erstellen wir es hier
-            String uri = System.IO.Path.Combine(_p.Scenes.ImagePath, "NoImage.png");
-            SaveUriImageToFile(new Uri("pack://application:,,,/Images/NoImage.png"), uri);
+            String filename = System.IO.Path.Combine(_p.Scenes.ImagePath, "NoImage.png");
+            SaveUriImageToFile(new Uri("pack://application:,,,/Images/NoImage.png"), filename);
 
-            uri = System.IO.Path.Combine(_p.Sequences.ImagePath, "NoSequenceImage.png");
-            SaveUriImageToFile(new Uri("pack://application:,,,/Images/NoSequenceImage.png"), uri);
+            filename = System.IO.Path.Combine(_p.Sequences.ImagePath, "NoSequenceImage.png");
+            SaveUriImageToFile(new Uri("pack://application:,,,/Images/NoSequenceImage.png"), filename);
 
-            uri = System.IO.Path.Combine(_p.Scenes.ImagePath, "dtcycle.jpg");
-            SaveUriImageToFile(new Uri("pack://application:,,,/Images/dtcycle.jpg"), uri);
+            filename = System.IO.Path.Combine(_p.Scenes.ImagePath, "dtcycle.jpg");
+            SaveUriImageToFile(new Uri("pack://application:,,,/Images/dtcycle.jpg"), filename);
 
             _loadDeviceScenes = showDeviceScenes;
             _loadScenes = showScenes;
@@ -194,9 +194,9 @@ namespace SyreTra
                                 _flow.Add(Environment.MachineName, s.ImageInfo.FullName, s);
                             else
                             {
-                                String uri = System.IO.Path.Combine(_p.Scenes.ImagePath, s.ID + ".png");
-                                if (System.IO.File.Exists(uri))
-                                    _flow.Add(Environment.MachineName, uri, s);
+                                String filename = System.IO.Path.Combine(_p.Scenes.ImagePath, s.ID + ".png");
+                                if (System.IO.File.Exists(filename))
+                                    _flow.Add(Environment.MachineName, filename, s);
                                 else
                                     _flow.Add(Environment.MachineName, System.IO.Path.Combine(_p.Scenes.ImagePath, "NoImage.png"), s);
                             }
